@@ -221,9 +221,9 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             string targetDomains = "";
 
             List<string> localhostDomains = new List<string>();
-            if (req.Parameters.ContainsKey(ynbii.uxnpn(37454)))
+            if (req.Arguments.ContainsKey(ynbii.uxnpn(37454)))
             {
-                targetDomains = req.Parameters[ynbii.uxnpn(37454)] ?? "";
+                targetDomains = req.Arguments[ynbii.uxnpn(37454)] ?? "";
             }
 
             if (!string.IsNullOrEmpty(targetDomains))
@@ -243,17 +243,17 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             }
 
             // Check if this is actually local.
-            isLocalMachine = localhostDomains.Contains(req.ComputerName);
+            isLocalMachine = localhostDomains.Contains(req.ServerName);
 
-            // A local target has its name replaced by a fixed value. This changes req.ComputerName
+            // A local target has its name replaced by a fixed value. This changes req.ServerName
             // for the caller and for the cache key built later from the same request.
-            req.ComputerName = isLocalMachine ? ynbii.uxnpn(37192) : req.ComputerName;
+            req.ServerName = isLocalMachine ? ynbii.uxnpn(37192) : req.ServerName;
 
             // The domain argument is a format template, and the computer name fills placeholder
             // {0}.
-            string connectionString = string.Format(domain, req.ComputerName);
-            // req.Username must not be null here, since the split throws on null.
-            var (userName, userDomain, isPrincipalName) = UserNameParser.Split(req.Username);
+            string connectionString = string.Format(domain, req.ServerName);
+            // req.UserName must not be null here, since the split throws on null.
+            var (userName, userDomain, isPrincipalName) = UserNameParser.Split(req.UserName);
 
             // A local WMI connection cannot carry explicit credentials, so local credentials are
             // checked up front with a logon instead.
@@ -263,7 +263,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 bool isUserValid = validator.ValidateCredentials(userName, userDomain, req.Password);
                 if (!isUserValid)
                 {
-                    throw new Exception(string.Concat(ynbii.uxnpn(37328), req.Username, ynbii.uxnpn(36897)));
+                    throw new Exception(string.Concat(ynbii.uxnpn(37328), req.UserName, ynbii.uxnpn(36897)));
                 }
             }
 
@@ -273,7 +273,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             // Credentials are attached only for remote targets. Only the empty string is tested,
             // so a null username or password still gets through, and local targets always connect
             // as the process identity.
-            if (req.Username != string.Empty && req.Password != string.Empty && !isLocalMachine)
+            if (req.UserName != string.Empty && req.Password != string.Empty && !isLocalMachine)
             {
                 // Set username of the connection.
                 serviceManagement.Options.Username = userName;
@@ -482,11 +482,11 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             string wmiDelimiter = ynbii.uxnpn(37870);
             string keyname = "";
 
-            keyname = string.Concat(keyname, wmiDelimiter, string.Format(name, req.ComputerName));
+            keyname = string.Concat(keyname, wmiDelimiter, string.Format(name, req.ServerName));
 
-            if (req.Username != string.Empty && req.Password != string.Empty)
+            if (req.UserName != string.Empty && req.Password != string.Empty)
             {
-                string account = req.Username;
+                string account = req.UserName;
                 if (string.IsNullOrEmpty(Path.GetDirectoryName(account)))
                 {
                     account = string.Concat(ynbii.uxnpn(37542), account);

@@ -12,6 +12,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         public ExportDialog()
         {
             InitializeComponent();
+            this.resultCallback = this.ShowTestResult;
         }
         public ExportSettings Settings;
         System.Threading.Thread testThread;
@@ -54,6 +55,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 // Any exception thrown on the worker thread is caught here and routed to
                 // OnTestCompleted instead of ending the process.
                 bool passed = AssistantOptionsEditorTable.IncreaseReference(this.Settings.IsActive);
+                OnTestCompleted(null, new SymbolTreeEditorTable(passed, null));
             }
             catch (Exception ex)
             {
@@ -72,7 +74,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             try
             {
                 // Invoke blocks the worker until the UI thread has run the callback.
-                var result = this.Invoke(this.resultCallback, new object[] { e });
+                var result = this.Invoke(this.resultCallback, new object[] { sender, e });
             }
             catch
             {
@@ -87,7 +89,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         {
             try
             {
-                if (e.IncreaseReference)
+                if (e.IncreaseReference == null)
                 {
                     this.btnCancel.Text = DialogTexts.CancelText;
                     this.labelTest.Text = DialogTexts.ResultText;
@@ -118,6 +120,18 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             catch
             {
                 // do nothing
+            }
+        }
+
+        /// <summary>
+        /// Points the save dialog at an existing folder: the user's documents when none is set or
+        /// the set one does not exist.
+        /// </summary>
+        private void FormatDirectory()
+        {
+            if (string.IsNullOrEmpty(this.Settings.InitialDirectory) || !System.IO.Directory.Exists(this.Settings.InitialDirectory))
+            {
+                this.Settings.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
             }
         }
 
@@ -199,7 +213,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // Any exception while choosing or saving is shown in a message box and the dialog
                 // stays open.
-                var result = System.Windows.Forms.MessageBox.Show(string.Format(DialogTexts.ErrorMessageFormat, ex.Message), string.Format(DialogTexts.ErrorCaptionFormat, AssistantOptionsEditorTable.IncreaseReference), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                var result = System.Windows.Forms.MessageBox.Show(string.Format(DialogTexts.ErrorMessageFormat, ex.Message), string.Format(DialogTexts.ErrorCaptionFormat, AssistantOptionsEditorTable.a_), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
             }
         }
 

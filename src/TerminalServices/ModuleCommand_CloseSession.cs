@@ -9,16 +9,16 @@ using System.Collections.Generic;
 namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
     /// <summary>
-    /// Command "1017" logs off the listed session ids on the server named by request.Remote.
+    /// Command "1017" logs off the listed session ids on the server named by request.ServerName.
     /// </summary>
-    internal class ModuleCommand_CloseSession : LorreNixEndpointModuleCommandBase
+    internal class ModuleCommand_CloseSession : RoyalManagementEndpointModuleCommandBase
     {
         public static readonly string MODULE_COMMAND_CloseSession = "1017";
         public override string Name
         {
             get
             {
-                return MODULE_COMMAND_CloseSession;
+                return RoyalMGModuleTerminalServices.MODULE_COMMAND_ResetSessions;
             }
         }
 
@@ -28,8 +28,8 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         private static readonly string ARG_SESSIONS = "sessions";
         public ModuleCommand_CloseSession()
         {
-            Arguments.Add(new LorreNixEndpointModuleCommandArgument("List of Session IDs to close, or null to close all", CassiaExtensions.STRING_UNKNOWN, false, null, true));
-            Arguments.Add(new LorreNixEndpointModuleCommandArgument("Body of the Notification to Send", "body", true, "", true));
+            Arguments.Add(new RoyalManagementEndpointModuleCommandArgument("List of Session IDs to close, or null to close all", CassiaExtensions.STRING_UNKNOWN, false, null, true));
+            Arguments.Add(new RoyalManagementEndpointModuleCommandArgument("Body of the Notification to Send", "body", true, "", true));
         }
 
 
@@ -46,7 +46,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     try
                     {
-                        bResponse = Convert.ToBoolean(arg.ParseArgument(request.Query));
+                        bResponse = Convert.ToBoolean(arg.GetValue(request.Arguments));
                     }
                     catch (Exception ex)
                     {
@@ -60,9 +60,9 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
 
             var argstr = String.Empty;
-            if (request.Query.ContainsKey(ARG_SESSIONS))
+            if (request.Arguments.ContainsKey(ARG_SESSIONS))
             {
-                argstr = request.Query[ARG_SESSIONS];
+                argstr = request.Arguments[ARG_SESSIONS];
 
 
                 // Empty pieces are removed and unparsable ones skipped, so "3,x,,7" yields 3 and
@@ -101,12 +101,12 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     StaThreadRunner.Instance.StartSTAThread(new Action(() =>
                     {
-                        CloseSession(request.Remote, sessionIds);
+                        CloseSession(request.ServerName, sessionIds);
                     }), title, msg, reason);
                 }
                 else
                 {
-                    CloseSession(request.Remote, sessionIds);
+                    CloseSession(request.ServerName, sessionIds);
                 }
             }
             catch
@@ -121,7 +121,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
                 StaThreadRunner.Instance.StartSTAThread(new Action(() =>
                 {
-                    CloseSession(request.Remote, sessionIds);
+                    CloseSession(request.ServerName, sessionIds);
                 }), title, msg, reason);
             }
         }

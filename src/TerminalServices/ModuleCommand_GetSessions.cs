@@ -9,13 +9,13 @@ using System;
 namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
     /// <summary>
-    /// Command "1016" lists the sessions on the server named by request.Remote, one table row per
+    /// Command "1016" lists the sessions on the server named by request.ServerName, one table row per
     /// session.
     /// </summary>
-    public class ModuleCommand_GetSessions : LorreNixEndpointModuleCommandBase
+    public class ModuleCommand_GetSessions : RoyalManagementEndpointModuleCommandBase
     {
         public static readonly string MODULE_COMMAND_GetInstances = "1016";
-        public override string Name => MODULE_COMMAND_GetInstances;
+        public override string Name => RoyalMGModuleTerminalServices.MODULE_COMMAND_GetSessions;
 
 
 
@@ -23,7 +23,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         private static readonly string ARG_METADATA = "metadata";
         public ModuleCommand_GetSessions()
         {
-            Arguments.Add(new LorreNixEndpointModuleCommandArgument("Name of requested metadata or null to return all available metadata for each instance.", CassiaExtensions.STRING_UNKNOWN, false, null, true));
+            Arguments.Add(new RoyalManagementEndpointModuleCommandArgument("Name of requested metadata or null to return all available metadata for each instance.", CassiaExtensions.STRING_UNKNOWN, false, null, true));
         }
 
 
@@ -32,6 +32,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
         {
             var SessionData = new TerminalSessionData();
+            SessionData.Sessions = new System.Collections.Generic.List<TerminalSessionEntry>();
 
 
             var includeEx = false;
@@ -44,7 +45,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     try
                     {
-                        bResponse = Convert.ToBoolean(arg.ParseArgument(request.Query));
+                        bResponse = Convert.ToBoolean(arg.GetValue(request.Arguments));
                     }
                     catch (Exception ex)
                     {
@@ -77,9 +78,9 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             response.DefineTableColumn("terminalServer", "terminalServer", typeof(string), true, false);
 
 
-            SessionData.ParseMetadata = bResponse;
-            SessionData.exception = null;
-            SessionData.ServerName = request.Remote;
+            SessionData.Threaded = bResponse;
+            SessionData.LastException = null;
+            SessionData.ServerName = request.ServerName;
             SessionData.Title = request.DisplayMessage.Title;
             SessionData.Message = request.DisplayMessage.Body;
             SessionData.Reason = request.Reason;
@@ -108,7 +109,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
                 // An empty result is thrown so that it reaches the retry path. This includes a
                 // server whose only session has id 65536.
-                if (SessionData.SessionEntries.Count == 0)
+                if (SessionData.Sessions.Count == 0)
                 {
                     throw new Exception("Did not detect any entries in threaded call mode, did the thread get aborted?");
                 }
@@ -133,8 +134,8 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 }
                 catch (Exception ex)
                 {
-                    SessionData.exception = ex;
-                    SessionData.SessionEntries.Clear();
+                    SessionData.LastException = ex;
+                    SessionData.Sessions.Clear();
                 }
             }
 
@@ -146,43 +147,43 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
             // Rethrown after the "error" field was added, so no rows are added and the table is
             // never finalized.
-            if (SessionData.exception != null)
+            if (SessionData.LastException != null)
             {
-                throw SessionData.exception;
+                throw SessionData.LastException;
             }
 
 
             // Add the results
-            foreach (var k in SessionData.SessionEntries)
+            foreach (var k in SessionData.Sessions)
             {
-                response.AddRow(k.Domain,
-                    k.User,
-                    k.ClientState,
+                response.AddRow(k.DomainName,
+                    k.UserName,
+                    k.ConnectionState,
                     k.LoginTime,
                     k.LastInputTime,
                     k.ConnectTime,
                     k.CurrentTime,
                     k.DisconnectTime,
                     k.ClientName,
-                    k.ClientBuildNumber,
-                    k.ClientIpAddress,
+                    k.BuildNumber,
+                    k.ClientIPAddress,
                     k.IdleTime,
                     k.WindowStationName,
                     k.SessionId,
-                    k.ScreenHorizontalResolution,
-                    k.ScreenVerticalResolution,
-                    k.ScreenColorDepth,
-                    request.Remote);
+                    k.DesktopWidth,
+                    k.DesktopHeight,
+                    k.ColorDepth,
+                    request.ServerName);
             }
             // Row count equals the number of entries after the retry and clearing logic above.
-            response.FinalizeTable(SessionData.SessionEntries.Count);
+            response.FinalizeTable(SessionData.Sessions.Count);
         }
 
 
 
 
         /// <summary>
-        /// Appends to SessionData.SessionEntries without clearing it, so a retry after a partial
+        /// Appends to SessionData.Sessions without clearing it, so a retry after a partial
         /// first run adds to any entries already there.
         /// </summary>
         private void BuildResponse(TerminalSessionData SessionData)
@@ -202,13 +203,13 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                     if (session.SessionId == 65536) continue;
 
 
-                    var response = SessionData.SessionEntries;
+                    var response = SessionData.Sessions;
                     var thisSession = new TerminalSessionEntry();
                     thisSession.WindowStationName = session.WindowStationName;
                     // A null address becomes an empty string; a null address comes from any
                     // non-IPv4 client.
-                    thisSession.ClientIpAddress = session.ClientIPAddress == null ? String.Empty : session.ClientIPAddress.ToString();
-                    thisSession.ClientState = GetConnectionStateName(session.ConnectionState);
+                    thisSession.ClientIPAddress = session.ClientIPAddress == null ? String.Empty : session.ClientIPAddress.ToString();
+                    thisSession.ConnectionState = GetConnectionStateName(session.ConnectionState);
                     thisSession.ConnectTime = session.ConnectTime;
                     thisSession.DisconnectTime = session.DisconnectTime;
                     thisSession.LoginTime = session.LoginTime;
@@ -218,14 +219,14 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                     // zero idle gives an empty string.
                     thisSession.IdleTime = session.IdleTime.Ticks != 0 ? $"{session.IdleTime.Days} days, {session.IdleTime.Hours}h, {session.IdleTime.Minutes}m" : String.Empty;
                     thisSession.SessionId = session.SessionId;
-                    thisSession.Domain = session.DomainName;
-                    thisSession.User = session.UserName;
-                    thisSession.ClientBuildNumber = session.ClientBuildNumber;
+                    thisSession.DomainName = session.DomainName;
+                    thisSession.UserName = session.UserName;
+                    thisSession.BuildNumber = session.ClientBuildNumber;
                     // ClientDisplay is read three times, but the lazy property queries the server
                     // only once.
-                    thisSession.ScreenHorizontalResolution = session.ClientDisplay.HorizontalResolution;
-                    thisSession.ScreenVerticalResolution = session.ClientDisplay.VerticalResolution;
-                    thisSession.ScreenColorDepth = session.ClientDisplay.ColorDepth;
+                    thisSession.DesktopWidth = session.ClientDisplay.HorizontalResolution;
+                    thisSession.DesktopHeight = session.ClientDisplay.VerticalResolution;
+                    thisSession.ColorDepth = session.ClientDisplay.ColorDepth;
                     thisSession.CurrentTime = session.CurrentTime;
 
 

@@ -8,9 +8,9 @@ using System;
 namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
     /// <summary>
-    /// Command "1015" reboots the server named by request.Remote.
+    /// Command "1015" reboots the server named by request.ServerName.
     /// </summary>
-    public class ModuleCommand_RestartServer : LorreNixEndpointModuleCommandBase
+    public class ModuleCommand_RestartServer : RoyalManagementEndpointModuleCommandBase
     {
         public static readonly string MODULE_COMMAND_RestartServer = "1015";
 
@@ -21,7 +21,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         {
             get
             {
-                return MODULE_COMMAND_RestartServer;
+                return RoyalMGModuleTerminalServices.MODULE_COMMAND_RestartServer;
             }
         }
 
@@ -35,7 +35,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
         public ModuleCommand_RestartServer()
         {
-            Arguments.Add(new LorreNixEndpointModuleCommandArgument("Close Processes?", CassiaExtensions.STRING_UNKNOWN, false, "", true));
+            Arguments.Add(new RoyalManagementEndpointModuleCommandArgument("Close Processes?", CassiaExtensions.STRING_UNKNOWN, false, "", true));
         }
 
 
@@ -52,7 +52,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     try
                     {
-                        bResponse = Convert.ToBoolean(arg.ParseArgument(request.Query));
+                        bResponse = Convert.ToBoolean(arg.GetValue(request.Arguments));
                     }
                     catch (Exception ex)
                     {
@@ -78,12 +78,12 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     StaThreadRunner.Instance.StartSTAThread(new Action(() =>
                     {
-                        ShutdownSystem(request.Remote);
+                        ShutdownSystem(request.ServerName);
                     }), _title, msg, reason);
                 }
                 else
                 {
-                    ShutdownSystem(request.Remote);
+                    ShutdownSystem(request.ServerName);
                 }
             }
             catch
@@ -98,7 +98,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
                 StaThreadRunner.Instance.StartSTAThread(new Action(() =>
                 {
-                    ShutdownSystem(request.Remote);
+                    ShutdownSystem(request.ServerName);
                 }), _title, msg, reason);
             }
         }

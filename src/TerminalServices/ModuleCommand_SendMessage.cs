@@ -110,7 +110,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 if (useCim)
                 {
-                    new ImpersonationHelper().RunImpersonated(new Action(() => this.SendMessageToSessions(request.ServerName, SessionIds, message, caption)),
+                    new Helper.Impersonation().ExecuteAs(new Action(() => this.SendMessageToSessions(request.ServerName, SessionIds, message, caption)),
                                     username, domain, password);
                 }
                 else
@@ -124,7 +124,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     throw new Exception("Sending the message to the sessions failed.");
                 }
-                new ImpersonationHelper().RunImpersonated(new Action(() => this.SendMessageToSessions(request.ServerName, SessionIds, message, caption)),
+                new Helper.Impersonation().ExecuteAs(new Action(() => this.SendMessageToSessions(request.ServerName, SessionIds, message, caption)),
                                 username, domain, password);
             }
         }

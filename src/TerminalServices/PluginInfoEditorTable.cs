@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using Cassia;
 using Cassia.Impl;
+using DomainEventArgsEditorTable = Cassia.Impl.WINSTATIONINFORMATIONW;
 
 namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
@@ -483,6 +484,14 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 AssistantOptionsEditorTable.Reduce(exception, reason, flag, local, local2);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Reads a struct of session information through the generic reader above.
+        /// </summary>
+        public static T QuerySessionInformationForStruct<T>(ITerminalServerHandle server, int sessionId, WTS_INFO_CLASS infoClass) where T : struct
+        {
+            return IncreaseReference<T>(server, sessionId, infoClass, (mem, count) => (T) NodeListEditorTable.IncreaseReference(mem, typeof(T)));
         }
 
         /// <summary>

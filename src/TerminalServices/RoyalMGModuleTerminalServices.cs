@@ -58,7 +58,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             // Registration order is the order of Commands. Every MODULE_COMMAND name above needs a
             // matching command here to be reachable.
             this.Commands.Add(new ModuleCommand_GetSessions());
-            this.Commands.Add(new ModuleCommand_ResetSessions());
+            this.Commands.Add(new ModuleCommand_CloseSession());
             this.Commands.Add(new ModuleCommand_RestartServer());
             this.Commands.Add(new ModuleCommand_SendMessage());
         }
@@ -126,6 +126,17 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         public List<TerminalSessionEntry> Sessions { get; set; }
 
         public Exception LastException { get; set; }
+
+        /// <summary>
+        /// Whether the sessions are read on an STA thread of the server.
+        /// </summary>
+        public bool Threaded { get; set; }
+
+        public string Title { get; set; }
+
+        public string Message { get; set; }
+
+        public string Reason { get; set; }
 
     } // TerminalSessionData
 

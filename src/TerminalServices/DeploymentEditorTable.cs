@@ -1,0 +1,55 @@
+using System;
+using System.Runtime.InteropServices;
+using Cassia;
+using Cassia.Impl;
+
+namespace DraroTec.ManagementEndpoint.Module.TerminalServices
+{
+    /// <summary>
+    /// The terminal server API (wtsapi32, and winsta for WinStation information) that
+    /// PluginInfoEditorTable calls. A failing call sets the last error.
+    /// </summary>
+    internal static class DeploymentEditorTable
+    {
+        private const string WtsApi = "wtsapi32.dll";
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern IntPtr WTSOpenServer(string serverName);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern void WTSCloseServer(IntPtr server);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSQuerySessionInformation")]
+        public static extern bool IncreaseReference(IntPtr server, int sessionId, WTS_INFO_CLASS infoClass, out IntPtr buffer, out int bytesReturned);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSFreeMemory")]
+        public static extern void IncreaseReference(IntPtr memory);
+
+        [DllImport("winsta.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "WinStationQueryInformationW")]
+        public static extern int IncreaseReference(IntPtr server, int sessionId, int infoClass, ref WINSTATIONINFORMATIONW buffer, int bufferLength, ref int returnedLength);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSEnumerateSessions")]
+        public static extern int IncreaseReference(IntPtr server, int reserved, int version, out IntPtr sessionInfo, out int count);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSLogoffSession")]
+        public static extern int IncreaseReference(IntPtr server, int sessionId, bool wait);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSSendMessage")]
+        public static extern int IncreaseReference(IntPtr server, int sessionId, string title, int titleLength, string message, int messageLength, int style, int timeout, out RemoteMessageBoxResult response, bool wait);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSEnumerateServers")]
+        public static extern int IncreaseReference(string domainName, int reserved, int version, out IntPtr serverInfo, out int count);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSTerminateProcess")]
+        public static extern int IncreaseReference(IntPtr server, int processId, int exitCode);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSShutdownSystem")]
+        public static extern int IncreaseReference(IntPtr server, int shutdownFlag);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSDisconnectSession")]
+        public static extern int ListSymbol(IntPtr server, int sessionId, bool wait);
+
+        [DllImport(WtsApi, CharSet = CharSet.Auto, SetLastError = true, EntryPoint = "WTSEnumerateProcesses")]
+        public static extern int ListSymbol(IntPtr server, int reserved, int version, out IntPtr processInfo, out int count);
+    }
+}

@@ -179,6 +179,22 @@ static int64_t filetime(const char *line, const char *key)
     return ((int64_t)timegm(&tm) + 11644473600LL) * 10000000LL;
 }
 
+/* Checks an enumeration's arguments, reads the state and counts the server's records of kind;
+ * -1 with the last error set on failure. */
+static int count_records(const server_t *server, uint32_t reserved, uint32_t version, const char *kind)
+{
+    if (!server || reserved != 0 || version != 1) {
+        errno = ERROR_INVALID_PARAMETER;
+        return -1;
+    }
+    if (!load())
+        return -1;
+    int n = 0;
+    for (int i = 0; i < line_count; i++)
+        n += on_server(i, kind, server);
+    return n;
+}
+
 static void *copy_out(const void *data, size_t size, void **buffer, uint32_t *bytes)
 {
     *buffer = malloc(size);
@@ -214,15 +230,10 @@ void WTSFreeMemory(void *memory)
 
 int WTSEnumerateSessions(server_t *server, uint32_t reserved, uint32_t version, WTS_SESSION_INFOA **info, uint32_t *count)
 {
-    if (!server || reserved != 0 || version != 1) {
-        errno = ERROR_INVALID_PARAMETER;
+    int records = count_records(server, reserved, version, "session");
+    if (records < 0)
         return 0;
-    }
-    if (!load())
-        return 0;
-    uint32_t n = 0;
-    for (int i = 0; i < line_count; i++)
-        n += on_server(i, "session", server);
+    uint32_t n = (uint32_t)records;
     /* One block: the array, then its strings, so that one WTSFreeMemory frees it all. */
     WTS_SESSION_INFOA *list = malloc(n * (sizeof *list + VALUE_LEN) + 1);
     char *strings = (char *)(list + n);
@@ -346,15 +357,10 @@ int WTSShutdownSystem(server_t *server, uint32_t flag)
 
 int WTSEnumerateProcesses(server_t *server, uint32_t reserved, uint32_t version, WTS_PROCESS_INFOA **info, uint32_t *count)
 {
-    if (!server || reserved != 0 || version != 1) {
-        errno = ERROR_INVALID_PARAMETER;
+    int records = count_records(server, reserved, version, "process");
+    if (records < 0)
         return 0;
-    }
-    if (!load())
-        return 0;
-    uint32_t n = 0;
-    for (int i = 0; i < line_count; i++)
-        n += on_server(i, "process", server);
+    uint32_t n = (uint32_t)records;
     WTS_PROCESS_INFOA *list = malloc(n * (sizeof *list + VALUE_LEN) + 1);
     char *strings = (char *)(list + n);
     n = 0;

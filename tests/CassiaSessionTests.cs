@@ -61,9 +61,9 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void UserAccountIsOnlyKnownInARemoteSession()
+        public void UserAccountIsTheSessionsOwnWhoeverAsks()
         {
-            Assert.Throws<InvalidOperationException>(() => Session(2).UserAccount);
+            Assert.Equal(@"CORP\alice", Session(2).UserAccount.Value);
         }
 
         public override void Dispose()

@@ -72,9 +72,18 @@ namespace Security.Tests
         [Fact]
         public void RestartServerRebootsTheNamedServer()
         {
-            Run("RestartServer", "TS02");
+            Run("RestartServer", "TS02", "Close Processes?=true");
 
             Assert.Contains("restart server=TS02 flag=4", State);
+        }
+
+        [Fact]
+        public void RestartServerRunsInlineWhenTheCallerDeclinesToCloseProcesses()
+        {
+            // Inline, a failed reboot is not retried on a thread of its own.
+            var error = Assert.Throws<Exception>(() => Run("RestartServer", "NOPE", "Close Processes?=false"));
+
+            Assert.Equal("Shutdown command invalid, thread may have gotten killed", error.Message);
         }
 
         [Fact]

@@ -65,9 +65,10 @@ namespace Security.Tests
 
         /// <summary>
         /// Opens the dialog, types the port and clicks its test button; answers what the test label
-        /// shows once the test is over.
+        /// shows once the test is over, and whether the test button is there to try again. Closing
+        /// the dialog then starts no other test.
         /// </summary>
-        private static string TestFromTheDialog(int port)
+        private static (string shown, bool canRetry) TestFromTheDialog(int port)
         {
             ExportDialog dialog = null;
             var loaded = new ManualResetEventSlim();
@@ -86,12 +87,14 @@ namespace Security.Tests
                 Field<TextBox>(dialog, "textBoxIntPort").Text = port.ToString();
                 Field<Button>(dialog, "btnOk").PerformClick();
             }));
-            Assert.True(Field<Thread>(dialog, "testThread").Join(20000));
-            string shown = (string)dialog.Invoke(new Func<string>(() => Field<Label>(dialog, "labelTest").Text));
+            var test = Field<Thread>(dialog, "testThread");
+            Assert.True(test.Join(20000));
+            var result = ((string, bool))dialog.Invoke(new Func<(string, bool)>(() => (Field<Label>(dialog, "labelTest").Text, Field<Button>(dialog, "btnOk").Visible)));
 
             dialog.Invoke(new Action(() => dialog.Close()));
             Assert.True(ui.Join(20000));
-            return shown;
+            Assert.Same(test, Field<Thread>(dialog, "testThread"));
+            return result;
         }
 
         [Fact]
@@ -112,14 +115,14 @@ namespace Security.Tests
             accepting.Start();
 
             // A passed test shows the result text, which is a hidden string: empty here.
-            Assert.Equal(string.Empty, TestFromTheDialog(port));
+            Assert.Equal((string.Empty, false), TestFromTheDialog(port));
             Assert.True(accepting.Join(20000));
             Assert.StartsWith("DraroTec.ManagementEndpoint.Module.TerminalServices", received);
             Assert.Contains(error.Message, received);
 
             listener.Stop();
             var refused = Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
-            Assert.Equal(refused.Message, TestFromTheDialog(port));
+            Assert.Equal((refused.Message, true), TestFromTheDialog(port));
         }
     }
 }

@@ -29,7 +29,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 throw new NotSupportedException();
             }
             // Real32 and Real64 both map to Decimal, not float or double. A CimType missing from
-            // this table, such as SInt64, makes the lookup below throw KeyNotFoundException.
+            // this table makes the lookup below throw KeyNotFoundException.
             var alTypes =
                new Dictionary<CimType, Type>
                {
@@ -42,6 +42,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                     { CimType.Reference, typeof(Object) },
                     { CimType.SInt16,    typeof(Int16) },
                     { CimType.SInt32,    typeof(Int32) },
+                    { CimType.SInt64,    typeof(Int64) },
                     { CimType.SInt8,     typeof(SByte) },
                     { CimType.String,    typeof(String) },
                     { CimType.UInt8    , typeof(Byte) },
@@ -109,7 +110,8 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                     return String.Empty;
                 }
                 else
-                    return Convert.ChangeType((Object)thiz.Value, drrct);
+                    // Other value types get their default value, reference types null.
+                    return drrct.IsValueType ? Activator.CreateInstance(drrct) : null;
             }
             return Convert.ChangeType(thiz.Value, drrct);
         }

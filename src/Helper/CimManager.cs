@@ -138,8 +138,8 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         {
             try
             {
-                // A new session is created for each call.
-                var session = CreateCimSession(request);
+                // A new session is created for each call and disposed when it returns.
+                using var session = CreateCimSession(request);
                 var result = session.InvokeMethod(classNamespace, queryClassClass, methodName, methodParameters);
 
                 // Assumes the method returns a value whose text parses as an int. Anything else
@@ -168,7 +168,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         {
             try
             {
-                var session = CreateCimSession(request);
+                using var session = CreateCimSession(request);
                 var queryInstance = new CimInstance(queryClassClass);
                 if (methodParameters != null)
                 {
@@ -179,9 +179,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                         queryInstance.CimInstanceProperties.Add(CimProperty.Create(parm.Name, parm.Value, CimFlags.Key));
                     }
                 }
-                // The namespace and the server name are concatenated with no separator between
-                // them.
-                var instance = session.GetInstance(string.Concat(classNamespace, request.ServerName), queryInstance);
+                var instance = session.GetInstance(classNamespace, queryInstance);
                 var result = session.InvokeMethod(instance, methodName, targetDestination);
                 int retObj = int.Parse(result.ReturnValue.Value.ToString());
                 response.SetReturnValue(retObj);
@@ -206,7 +204,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         {
             try
             {
-                var session = CreateCimSession(request);
+                using var session = CreateCimSession(request);
                 var queryInstance = new CimInstance(queryClassClass);
                 if (methodParameters != null)
                 {
@@ -215,7 +213,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                         queryInstance.CimInstanceProperties.Add(CimProperty.Create(parm.Name, parm.Value, CimFlags.Key));
                     }
                 }
-                var instance = session.GetInstance(string.Concat(classNamespace, request.ServerName), queryInstance);
+                var instance = session.GetInstance(classNamespace, queryInstance);
                 // Streaming lets output parameters arrive one by one through OnNext before the
                 // final result.
                 var asyncOpts = new CimOperationOptions() { EnableMethodResultStreaming = true };

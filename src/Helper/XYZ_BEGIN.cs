@@ -20,14 +20,14 @@ internal class CredentialValidator
     private const int ProviderDefault = 0;
     [DllImport("advapi32.dll", EntryPoint = "LogonUser", SetLastError = true)]
     static extern bool LogonUser(string username, string domain, string password, int logonType, int logonProvider, out IntPtr token);
+    [DllImport("kernel32.dll", SetLastError = true)]
+    static extern bool CloseHandle(IntPtr handle);
     public bool ValidateCredentials(string username, string domain, string password)
     {
         bool isValid;
         IntPtr token = default(IntPtr);
         try
         {
-            // The token returned on success is never closed here, so each successful check leaves
-            // one open logon handle.
             isValid = LogonUser(username, domain, password, CredentialValidator.LogonInteractive, CredentialValidator.ProviderDefault, out token);
             return isValid;
         }
@@ -36,6 +36,14 @@ internal class CredentialValidator
             // Any exception is reported the same as bad credentials, so callers cannot tell a
             // failed logon from a failed call.
             return false;
+        }
+        finally
+        {
+            // The token is only needed to prove the logon, so it is closed again.
+            if (token != IntPtr.Zero)
+            {
+                CloseHandle(token);
+            }
         }
     }
 }
@@ -144,8 +152,11 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             }
 
             // The block runs synchronously under the token, and the caller's identity is restored
-            // when it returns or throws.
-            WindowsIdentity.RunImpersonated(safeAccessTokenHandle, block);
+            // when it returns or throws; the token is then closed.
+            using (safeAccessTokenHandle)
+            {
+                WindowsIdentity.RunImpersonated(safeAccessTokenHandle, block);
+            }
         }
         #endregion Public Methods
     }
@@ -382,8 +393,8 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 throw new PlatformNotSupportedException();
             }
 
-            // The key combines the target, the account and the query text, so the same query under
-            // different credentials gets separate cache entries.
+            // The key combines the target, the account, its password and the query text, so the
+            // same query under different credentials gets separate cache entries.
             string keyName = GetCacheKey(req, name, query);
 
             // Cache locking object
@@ -498,6 +509,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 {
                     keyname = string.Concat(keyname, wmiDelimiter, string.Format(ynbii.uxnpn(37510), Path.GetDirectoryName(account)));
                 }
+                keyname = string.Concat(keyname, wmiDelimiter, req.Password);
             }
 
             keyname = string.Concat(keyname, wmiDelimiter, query.QueryString);
@@ -541,12 +553,12 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 throw new Exception(string.Concat(ynbii.uxnpn(37799), dateTimeString));
             }
             // This expects the fixed 25-character CIM layout: 21 characters of date and time, then
-            // a 4-character UTC offset. The offset is read but never applied; the time is only
-            // marked as UTC. Strings shorter than 25 characters throw.
+            // a 4-character UTC offset in minutes, which is taken off to give UTC. Strings shorter
+            // than 25 characters throw.
             string dateTime = dateTimeString.Substring(0, 21);
             string utcOffset = dateTimeString.Substring(21, 4);
             DateTime convertedDatetime = DateTime.ParseExact(dateTime, ynbii.uxnpn(37249), null);
-            convertedDatetime = DateTime.SpecifyKind(convertedDatetime, DateTimeKind.Utc);
+            convertedDatetime = DateTime.SpecifyKind(convertedDatetime.AddMinutes(-int.Parse(utcOffset)), DateTimeKind.Utc);
 
             return convertedDatetime;
         }

@@ -97,7 +97,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 else
                 {
                     this.labelTest.Text = e.IncreaseReference.Message;
-                    this.btnOk.Visible = false;
+                    this.btnOk.Visible = true;
                     this.btnOk.Text = DialogTexts.RetryText;
                 }
             }
@@ -184,7 +184,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             // A fresh SaveFileDialog is built on each click.
             try
             {
-                var dlg = new System.Windows.Forms.SaveFileDialog();
+                using var dlg = new System.Windows.Forms.SaveFileDialog();
                 dlg.Title = DialogTexts.SaveDialogTitle;
                 dlg.DefaultExt = DialogTexts.DefaultExtension;
                 dlg.Filter = DialogTexts.FileFilter;
@@ -489,7 +489,6 @@ protected void ReleaseComponents(bool disposing)
             Text = TreeNodeTreeEditorTable.convenience;
 
             this.Load += new System.EventHandler(this.Dialog_Load);
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.BtnOk_Click);
 
             panelButtons.ResumeLayout(false);
             panelButtons.PerformLayout();

@@ -28,7 +28,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
 
 
-        private static readonly string ARG_RESPONSE = "response";
+        private static readonly string ARG_RESPONSE = "Close Processes?";
 
 
 

@@ -170,15 +170,4 @@ namespace Cassia.Impl
             }
         }
     }
-
-    public static class RemoteUserHelper
-    {
-        /// <summary>
-        /// Whether this process runs in a remote (terminal services) session.
-        /// </summary>
-        public static bool IsRemoteUser()
-        {
-            return System.Windows.Forms.SystemInformation.TerminalServerSession;
-        }
-    }
 }

@@ -209,13 +209,7 @@ namespace Cassia.Impl
         {
             get
             {
-                // Throws InvalidOperationException unless RemoteUserHelper.IsRemoteUser() is true;
-                // otherwise returns null when the user name is null or empty.
-                if (!RemoteUserHelper.IsRemoteUser())
-                {
-                    throw new InvalidOperationException();
-                }
-
+                // Returns null when the user name is null or empty.
                 return string.IsNullOrEmpty(_userName) ? null : new System.Security.Principal.NTAccount(_domainName, _userName);
             }
         }

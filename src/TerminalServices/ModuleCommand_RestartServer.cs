@@ -35,7 +35,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
         public ModuleCommand_RestartServer()
         {
-            Arguments.Add(new RoyalManagementEndpointModuleCommandArgument("Close Processes?", CassiaExtensions.STRING_UNKNOWN, false, "", true));
+            Arguments.Add(new RoyalManagementEndpointModuleCommandArgument(ARG_RESPONSE, CassiaExtensions.STRING_UNKNOWN, false, "", true));
         }
 
 

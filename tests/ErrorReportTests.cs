@@ -23,7 +23,7 @@ namespace Security.Tests
             using (var server = new TerminalServicesManager().GetServer("TS01"))
             {
                 server.Open();
-                return Assert.Throws<Win32Exception>(() => PluginInfoEditorTable.IncreaseReference(server.Handle, 99, WTS_INFO_CLASS.WTSClientName));
+                return Assert.Throws<Win32Exception>(() => NativeMethodsHelper.QuerySessionInformationForString(server.Handle, 99, WTS_INFO_CLASS.WTSClientName));
             }
         }
 
@@ -33,7 +33,7 @@ namespace Security.Tests
             var error = FailANativeCall();
 
             Assert.Equal(7022, error.NativeErrorCode);
-            Assert.Contains("PluginInfoEditorTable.IncreaseReference[", error.StackTrace);
+            Assert.Contains("NativeMethodsHelper.QuerySessionInformation[T]", error.StackTrace);
             Assert.StartsWith("Cassia.Impl.TerminalServerHandle, 99, WTSClientName, ", (string)error.Data["frame 0"]);
             Assert.EndsWith(", 0, 0, False, null", (string)error.Data["frame 0"]);
             Assert.StartsWith("Cassia.Impl.TerminalServerHandle, 99, WTSClientName, ", (string)error.Data["frame 1"]);

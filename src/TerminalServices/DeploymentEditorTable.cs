@@ -7,7 +7,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
     /// <summary>
     /// The terminal server API (wtsapi32, and winsta for WinStation information) that
-    /// PluginInfoEditorTable calls. A failing call sets the last error.
+    /// NativeMethodsHelper calls. A failing call sets the last error.
     /// </summary>
     internal static class DeploymentEditorTable
     {

@@ -6,10 +6,10 @@ using Cassia.Impl;
 
 namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
-    // The small operations that PluginInfoEditorTable calls, one class each.
+    // The small operations that NativeMethodsHelper calls, one class each.
 
     /// <summary>
-    /// The integer constants of PluginInfoEditorTable's calls, by call site: the values that the
+    /// The integer constants of NativeMethodsHelper's calls, by call site: the values that the
     /// Windows API requires there.
     /// </summary>
     internal static class TextFileTypeEditorTable
@@ -131,7 +131,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
     internal static class SelectionInfoEditorTable
     {
-        public static void IncreaseReference(PluginInfoEditorTable.DockingPaneListEditorTable callback, WTS_PROCESS_INFO processInfo) => callback(processInfo);
+        public static void IncreaseReference(NativeMethodsHelper.ProcessCallback callback, WTS_PROCESS_INFO processInfo) => callback(processInfo);
     }
 
     internal static class ProjectCollectionEditorTable

@@ -78,7 +78,7 @@ namespace Cassia.Impl
         public IList<ITerminalServicesSession> GetSessions()
         {
             var sessions = new List<ITerminalServicesSession>();
-            foreach (WTS_SESSION_INFO sessionInfo in PluginInfoEditorTable.IncreaseReference(_handle))
+            foreach (WTS_SESSION_INFO sessionInfo in NativeMethodsHelper.GetSessionInfos(_handle))
             {
                 sessions.Add(new TerminalServicesSession(this, sessionInfo));
             }
@@ -88,13 +88,13 @@ namespace Cassia.Impl
         public IList<ITerminalServicesProcess> GetProcesses()
         {
             var processes = new List<ITerminalServicesProcess>();
-            PluginInfoEditorTable.IncreaseReference(_handle, processInfo => processes.Add(new TerminalServicesProcess(processInfo)));
+            NativeMethodsHelper.ForEachProcessInfo(_handle, processInfo => processes.Add(new TerminalServicesProcess(processInfo)));
             return processes;
         }
 
         public void ShutdownSystem(ShutdownType type)
         {
-            PluginInfoEditorTable.ee(_handle, (int)type);
+            NativeMethodsHelper.ShutdownSystem(_handle, (int)type);
         }
 
         public void Dispose()

@@ -64,8 +64,8 @@ namespace Cassia.Impl
         /// Queries the station name and connection state itself through server.Handle, as two
         /// separate native calls, before delegating to the main constructor.
         /// </summary>
-        public TerminalServicesSession(ITerminalServer server, int sessionId) : this(server, sessionId, PluginInfoEditorTable.IncreaseReference(server.Handle, sessionId, WTS_INFO_CLASS.WTSWinStationName),
-                                                                                    PluginInfoEditorTable.IncreaseReference(server.Handle, sessionId)) { }
+        public TerminalServicesSession(ITerminalServer server, int sessionId) : this(server, sessionId, NativeMethodsHelper.QuerySessionInformationForString(server.Handle, sessionId, WTS_INFO_CLASS.WTSWinStationName),
+                                                                                    NativeMethodsHelper.QuerySessionInformationForConnectState(server.Handle, sessionId)) { }
 
 
 
@@ -80,12 +80,12 @@ namespace Cassia.Impl
             // Lazy fields make no native call until their property is first read, so a query
             // failure appears at that read, not at construction.
             _clientBuildNumber =
-                new LazyLoadedProperty<int>(() => PluginInfoEditorTable.ed(_server.Handle, _sessionId));
+                new LazyLoadedProperty<int>(() => NativeMethodsHelper.GetClientBuildNumber(_server.Handle, _sessionId));
             _clientIPAddress =
                 new LazyLoadedProperty<IPAddress>(
                     () =>
                     {
-                        var clientAddress = PluginInfoEditorTable.QuerySessionInformationForStruct<WTS_CLIENT_ADDRESS>(_server.Handle, _sessionId, WTS_INFO_CLASS.WTSClientAddress);
+                        var clientAddress = NativeMethodsHelper.QuerySessionInformationForStruct<WTS_CLIENT_ADDRESS>(_server.Handle, _sessionId, WTS_INFO_CLASS.WTSClientAddress);
                         var addressFamily =
                             (System.Net.Sockets.AddressFamily)
                             clientAddress.AddressFamily;
@@ -109,7 +109,7 @@ namespace Cassia.Impl
                 new LazyLoadedProperty<IClientDisplay>(
                     () =>
                     {
-                        var clientDisplay = PluginInfoEditorTable.QuerySessionInformationForStruct<WTS_CLIENT_DISPLAY>(_server.Handle, _sessionId, WTS_INFO_CLASS.WTSClientDisplay);
+                        var clientDisplay = NativeMethodsHelper.QuerySessionInformationForStruct<WTS_CLIENT_DISPLAY>(_server.Handle, _sessionId, WTS_INFO_CLASS.WTSClientDisplay);
 
                         return
                             new ClientDisplay(clientDisplay);
@@ -118,7 +118,7 @@ namespace Cassia.Impl
 
             // Unlike the lazy values above, the client name is fetched eagerly, so a failure here
             // fails the constructor.
-            _clientName = PluginInfoEditorTable.IncreaseReference(_server.Handle, _sessionId, WTS_INFO_CLASS.WTSClientName);
+            _clientName = NativeMethodsHelper.QuerySessionInformationForString(_server.Handle, _sessionId, WTS_INFO_CLASS.WTSClientName);
 
 
             // On version 6.0 or later one WTSSessionInfo struct supplies all five times plus user
@@ -126,25 +126,25 @@ namespace Cassia.Impl
             // more string queries for user and domain.
             if (Environment.OSVersion.Version >= new Version(6, 0))
             {
-                WTSINFO sessionEx = PluginInfoEditorTable.QuerySessionInformationForStruct<WTSINFO>(server.Handle, _sessionId, WTS_INFO_CLASS.WTSSessionInfo);
-                _connectTime = PluginInfoEditorTable.IncreaseReference(sessionEx.ConnectTime);
-                _currentTime = PluginInfoEditorTable.IncreaseReference(sessionEx.CurrentTime);
-                _disconnectTime = PluginInfoEditorTable.IncreaseReference(sessionEx.DisconnectTime);
-                _lastInputTime = PluginInfoEditorTable.IncreaseReference(sessionEx.LastInputTime);
-                _loginTime = PluginInfoEditorTable.IncreaseReference(sessionEx.LogonTime);
+                WTSINFO sessionEx = NativeMethodsHelper.QuerySessionInformationForStruct<WTSINFO>(server.Handle, _sessionId, WTS_INFO_CLASS.WTSSessionInfo);
+                _connectTime = NativeMethodsHelper.FileTimeToDateTime(sessionEx.ConnectTime);
+                _currentTime = NativeMethodsHelper.FileTimeToDateTime(sessionEx.CurrentTime);
+                _disconnectTime = NativeMethodsHelper.FileTimeToDateTime(sessionEx.DisconnectTime);
+                _lastInputTime = NativeMethodsHelper.FileTimeToDateTime(sessionEx.LastInputTime);
+                _loginTime = NativeMethodsHelper.FileTimeToDateTime(sessionEx.LogonTime);
                 _userName = sessionEx.UserName;
                 _domainName = sessionEx.Domain;
             }
             else
             {
-                WINSTATIONINFORMATIONW sessionInfo = PluginInfoEditorTable.ec(server.Handle, _sessionId);
-                _connectTime = PluginInfoEditorTable.IncreaseReference(sessionInfo.ConnectTime);
-                _currentTime = PluginInfoEditorTable.IncreaseReference(sessionInfo.CurrentTime);
-                _disconnectTime = PluginInfoEditorTable.IncreaseReference(sessionInfo.DisconnectTime);
-                _lastInputTime = PluginInfoEditorTable.IncreaseReference(sessionInfo.LastInputTime);
-                _loginTime = PluginInfoEditorTable.IncreaseReference(sessionInfo.LogonTime);
-                _userName = PluginInfoEditorTable.IncreaseReference(server.Handle, _sessionId, WTS_INFO_CLASS.WTSUserName);
-                _domainName = PluginInfoEditorTable.IncreaseReference(server.Handle, _sessionId, WTS_INFO_CLASS.WTSDomainName);
+                WINSTATIONINFORMATIONW sessionInfo = NativeMethodsHelper.GetWinStationInformation(server.Handle, _sessionId);
+                _connectTime = NativeMethodsHelper.FileTimeToDateTime(sessionInfo.ConnectTime);
+                _currentTime = NativeMethodsHelper.FileTimeToDateTime(sessionInfo.CurrentTime);
+                _disconnectTime = NativeMethodsHelper.FileTimeToDateTime(sessionInfo.DisconnectTime);
+                _lastInputTime = NativeMethodsHelper.FileTimeToDateTime(sessionInfo.LastInputTime);
+                _loginTime = NativeMethodsHelper.FileTimeToDateTime(sessionInfo.LogonTime);
+                _userName = NativeMethodsHelper.QuerySessionInformationForString(server.Handle, _sessionId, WTS_INFO_CLASS.WTSUserName);
+                _domainName = NativeMethodsHelper.QuerySessionInformationForString(server.Handle, _sessionId, WTS_INFO_CLASS.WTSDomainName);
             }
         }
 
@@ -315,7 +315,7 @@ namespace Cassia.Impl
 
         public void Logoff(bool wait)
         {
-            PluginInfoEditorTable.IncreaseReference(_server.Handle, _sessionId, wait);
+            NativeMethodsHelper.LogoffSession(_server.Handle, _sessionId, wait);
         }
 
 
@@ -334,7 +334,7 @@ namespace Cassia.Impl
 
         public void Disconnect(bool wait)
         {
-            PluginInfoEditorTable.ListSymbol(_server.Handle, _sessionId, wait);
+            NativeMethodsHelper.DisconnectSession(_server.Handle, _sessionId, wait);
         }
 
 
@@ -377,7 +377,7 @@ namespace Cassia.Impl
             // The four enum values are combined with bitwise OR, so their bits must not overlap or
             // the style becomes ambiguous.
             var style = (int)buttons | (int)icon | (int)defaultButton | (int)options;
-            var result = PluginInfoEditorTable.IncreaseReference(_server.Handle, _sessionId, title, message, style, timeoutSeconds, wait);
+            var result = NativeMethodsHelper.SendMessage(_server.Handle, _sessionId, title, message, style, timeoutSeconds, wait);
             // A zero result from SendMessage is reported as Timeout rather than passed through.
             if (result != 0)
             {

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using Cassia;
 using Cassia.Impl;
-using DomainEventArgsEditorTable = Cassia.Impl.WINSTATIONINFORMATIONW;
 
 namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
@@ -13,52 +12,52 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
     /// arguments and locals to AssistantOptionsEditorTable and then rethrows with throw;, so the
     /// original exception and its stack trace reach the caller.
     /// </summary>
-    internal static class PluginInfoEditorTable
+    internal static class NativeMethodsHelper
     {
         /// <summary>
-        /// Reads a ConnectionState for session previousGenerator through the generic reader below,
+        /// Reads a ConnectionState for session sessionId through the generic reader below,
         /// with a converter that reads only from the start of the buffer and ignores the byte
         /// count.
         /// </summary>
-        public static ConnectionState IncreaseReference(ITerminalServerHandle reason, int previousGenerator)
+        public static ConnectionState QuerySessionInformationForConnectState(ITerminalServerHandle server, int sessionId)
         {
-            NetworkCollectionEditorTable<ConnectionState> factory = null;
+            BufferConverter<ConnectionState> factory = null;
             ConnectionState reference = default(ConnectionState);
             try
             {
                 // factory is always null at this point, so the ?? always builds the lambda.
                 factory = factory ?? ((mem, count) => (ConnectionState) AssistantConverterEditorTable.IncreaseReference(mem));
-                reference = IncreaseReference<ConnectionState>(reason, previousGenerator, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x30), factory);
+                reference = QuerySessionInformation<ConnectionState>(server, sessionId, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x30), factory);
                 return reference;
             }
             catch (Exception e)
             {
-                AssistantOptionsEditorTable.Reduce(e, reason, previousGenerator, factory, reference);
+                AssistantOptionsEditorTable.Reduce(e, server, sessionId, factory, reference);
                 throw;
             }
         }
 
         /// <summary>
-        /// On success the returned buffer goes to container and is then released. On failure it
+        /// On success the returned buffer goes to converter and is then released. On failure it
         /// throws whatever PathConverterEditorTable returns. The converter must copy what it needs,
         /// because the buffer is freed as soon as it returns.
         /// </summary>
-        private static reason IncreaseReference<reason>(ITerminalServerHandle e, int previousGenerator, WTS_INFO_CLASS childAddress, NetworkCollectionEditorTable<reason> container)
+        private static T QuerySessionInformation<T>(ITerminalServerHandle server, int sessionId, WTS_INFO_CLASS infoClass, BufferConverter<T> converter)
         {
             int reference = default(int);
             IntPtr oldAddr = default(IntPtr);
             bool flag = default(bool);
-            reason local = default(reason);
+            T local = default(T);
             try
             {
                 // oldAddr and reference are filled by this call; when flag is false the buffer is
                 // never read or freed here.
-                flag = DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(e), previousGenerator, childAddress, out oldAddr, out reference);
+                flag = DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), sessionId, infoClass, out oldAddr, out reference);
                 if (flag)
                 {
                     try
                     {
-                        local = container(oldAddr, reference);
+                        local = converter(oldAddr, reference);
                         return local;
                     }
                     finally
@@ -73,7 +72,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.BatchBuildTemplate(exception, e, previousGenerator, childAddress, container, reference, oldAddr, flag, local);
+                AssistantOptionsEditorTable.BatchBuildTemplate(exception, server, sessionId, infoClass, converter, reference, oldAddr, flag, local);
                 throw;
             }
         }
@@ -82,40 +81,40 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// String variant of the generic reader; the byte count passed to the converter is not
         /// used.
         /// </summary>
-        public static string IncreaseReference(ITerminalServerHandle reason, int previousGenerator, WTS_INFO_CLASS childAddress)
+        public static string QuerySessionInformationForString(ITerminalServerHandle server, int sessionId, WTS_INFO_CLASS infoClass)
         {
-            NetworkCollectionEditorTable<string> local = null;
+            BufferConverter<string> local = null;
             string local2 = default(string);
             try
             {
                 local = local ?? ((mem, count) => IconDictionaryEditorTable.IncreaseReference(mem));
-                local2 = IncreaseReference<string>(reason, previousGenerator, childAddress, local);
+                local2 = QuerySessionInformation<string>(server, sessionId, infoClass, local);
                 return local2;
             }
             catch (Exception e)
             {
-                AssistantOptionsEditorTable.FormatDirectory(e, reason, previousGenerator, childAddress, local, local2);
+                AssistantOptionsEditorTable.FormatDirectory(e, server, sessionId, infoClass, local, local2);
                 throw;
             }
         }
 
         /// <summary>
-        /// Fills a DomainEventArgsEditorTable passed by ref; its size goes in as the byte count
+        /// Fills a WINSTATIONINFORMATIONW passed by ref; its size goes in as the byte count
         /// taken from EmulatorSetEditorTable.
         /// </summary>
-        public static DomainEventArgsEditorTable ec(ITerminalServerHandle reason, int previousGenerator)
+        public static WINSTATIONINFORMATIONW GetWinStationInformation(ITerminalServerHandle server, int sessionId)
         {
             int reference = default(int);
-            DomainEventArgsEditorTable local = default(DomainEventArgsEditorTable);
+            WINSTATIONINFORMATIONW local = default(WINSTATIONINFORMATIONW);
             bool flag = default(bool);
-            DomainEventArgsEditorTable local2 = default(DomainEventArgsEditorTable);
+            WINSTATIONINFORMATIONW local2 = default(WINSTATIONINFORMATIONW);
             try
             {
                 reference = TextFileTypeEditorTable.IncreaseReference(0x34);
                 EmulatorCollectionEditorTable.IncreaseReference(ref local);
                 // The comparison is unsigned, so a result that would be negative as an int counts
                 // as larger than the threshold.
-                flag = ((uint) DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(reason), previousGenerator, TextFileTypeEditorTable.IncreaseReference(0x38), ref local, CommandLoaderEditorTable.IncreaseReference(ImageLoaderEditorTable.IncreaseReference(EmulatorSetEditorTable.IncreaseReference())), ref reference)) > (uint) TextFileTypeEditorTable.IncreaseReference(0x3c);
+                flag = ((uint) DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), sessionId, TextFileTypeEditorTable.IncreaseReference(0x38), ref local, CommandLoaderEditorTable.IncreaseReference(ImageLoaderEditorTable.IncreaseReference(EmulatorSetEditorTable.IncreaseReference())), ref reference)) > (uint) TextFileTypeEditorTable.IncreaseReference(0x3c);
                 if (flag)
                 {
                     local2 = local;
@@ -128,7 +127,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.InsertPage(exception, reason, previousGenerator, reference, local, flag, local2);
+                AssistantOptionsEditorTable.InsertPage(exception, server, sessionId, reference, local, flag, local2);
                 throw;
             }
         }
@@ -136,7 +135,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// <summary>
         /// Converts a FILETIME to DateTime?, giving null for the values singled out by flag.
         /// </summary>
-        public static DateTime? IncreaseReference(System.Runtime.InteropServices.ComTypes.FILETIME reason)
+        public static DateTime? FileTimeToDateTime(System.Runtime.InteropServices.ComTypes.FILETIME fileTime)
         {
             long left = default(long);
             bool flag = default(bool);
@@ -146,7 +145,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // With a nonzero high word, flag depends only on a constant; otherwise it depends
                 // on whether the low word equals a second constant.
-                flag = (reason.dwHighDateTime != 0) ? (TextFileTypeEditorTable.IncreaseReference(0x44) != 0) : (reason.dwLowDateTime == TextFileTypeEditorTable.IncreaseReference(0x40));
+                flag = (fileTime.dwHighDateTime != 0) ? (TextFileTypeEditorTable.IncreaseReference(0x44) != 0) : (fileTime.dwLowDateTime == TextFileTypeEditorTable.IncreaseReference(0x40));
                 if (flag)
                 {
                     LineContextEditorTable.IncreaseReference(ref local);
@@ -156,14 +155,14 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     // The low word goes through uint before widening, so a value with its top bit
                     // set is not sign-extended: -1 becomes 4294967295, not -1.
-                    left = (((long) reason.dwHighDateTime) << TextFileTypeEditorTable.IncreaseReference(0x48)) + (long) (uint) reason.dwLowDateTime;
+                    left = (((long) fileTime.dwHighDateTime) << TextFileTypeEditorTable.IncreaseReference(0x48)) + (long) (uint) fileTime.dwLowDateTime;
                     local2 = new DateTime?(FunctionTreeEditorTable.IncreaseReference(left));
                 }
                 return local2;
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.FormatDirectory(exception, reason, left, flag, local, local2);
+                AssistantOptionsEditorTable.FormatDirectory(exception, fileTime, left, flag, local, local2);
                 throw;
             }
         }
@@ -172,7 +171,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// Lists sessions for the server handle; the native buffer is always released after it is
         /// read.
         /// </summary>
-        public static IList<WTS_SESSION_INFO> IncreaseReference(ITerminalServerHandle reason)
+        public static IList<WTS_SESSION_INFO> GetSessionInfos(ITerminalServerHandle server)
         {
             IntPtr local = default(IntPtr);
             int reference = default(int);
@@ -181,14 +180,14 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             try
             {
                 // flag true means the call failed, and no buffer is read or freed in that case.
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(reason), TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54)) ? true : false;
+                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
                 }
                 try
                 {
-                    local2 = IncreaseReference<WTS_SESSION_INFO>(local, reference);
+                    local2 = PtrToStructureList<WTS_SESSION_INFO>(local, reference);
                 }
                 finally
                 {
@@ -199,17 +198,17 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.FormatDirectory(exception, reason, local, reference, flag, local2);
+                AssistantOptionsEditorTable.FormatDirectory(exception, server, local, reference, flag, local2);
                 throw;
             }
         }
 
-        public static void IncreaseReference(ITerminalServerHandle reason, int previousGenerator, bool childAddress)
+        public static void LogoffSession(ITerminalServerHandle server, int sessionId, bool wait)
         {
             bool flag = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(reason), previousGenerator, childAddress) == TextFileTypeEditorTable.IncreaseReference(0x58)) ? true : false;
+                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -217,17 +216,17 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, reason, previousGenerator, childAddress, flag);
+                AssistantOptionsEditorTable.Reduce(exception, server, sessionId, wait, flag);
                 throw;
             }
         }
 
-        public static void ListSymbol(ITerminalServerHandle reason, int previousGenerator, bool childAddress)
+        public static void DisconnectSession(ITerminalServerHandle server, int sessionId, bool wait)
         {
             bool flag = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.ListSymbol(QueueConverterEditorTable.IncreaseReference(reason), previousGenerator, childAddress) == TextFileTypeEditorTable.IncreaseReference(0x5c)) ? true : false;
+                flag = (DeploymentEditorTable.ListSymbol(QueueConverterEditorTable.IncreaseReference(server), sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -235,7 +234,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, reason, previousGenerator, childAddress, flag);
+                AssistantOptionsEditorTable.Reduce(exception, server, sessionId, wait, flag);
                 throw;
             }
         }
@@ -244,23 +243,18 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// Null title or text is replaced by an empty string before lengths are taken, so the call
         /// never receives null.
         /// </summary>
-        public static RemoteMessageBoxResult IncreaseReference(ITerminalServerHandle reason, int previousGenerator, string childAddress, string container, int parentFilter, int outputHandle, bool nameID)
+        public static RemoteMessageBoxResult SendMessage(ITerminalServerHandle server, int sessionId, string title, string message, int style, int timeout, bool wait)
         {
             RemoteMessageBoxResult local = default(RemoteMessageBoxResult);
             bool flag = default(bool);
             RemoteMessageBoxResult local2 = default(RemoteMessageBoxResult);
             try
             {
-                string local3 = childAddress;
-                if (childAddress == null)
-                {
-                    local3 = String.Empty;
-                }
-                childAddress = local3;
-                container = container ?? string.Empty;
+                title = title ?? string.Empty;
+                message = message ?? string.Empty;
                 // Lengths are passed in bytes: a count of 5 from SymbolProviderEditorTable with a
                 // char size of 2 gives 10.
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(reason), previousGenerator, childAddress, SymbolProviderEditorTable.IncreaseReference(childAddress) * Marshal.SystemDefaultCharSize, container, SymbolProviderEditorTable.IncreaseReference(container) * Marshal.SystemDefaultCharSize, parentFilter, outputHandle, out local, nameID) == TextFileTypeEditorTable.IncreaseReference(0x60)) ? true : false;
+                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), sessionId, title, SymbolProviderEditorTable.IncreaseReference(title) * Marshal.SystemDefaultCharSize, message, SymbolProviderEditorTable.IncreaseReference(message) * Marshal.SystemDefaultCharSize, style, timeout, out local, wait) == TextFileTypeEditorTable.IncreaseReference(0x60)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -270,7 +264,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.FreeNetwork(exception, reason, previousGenerator, childAddress, container, parentFilter, outputHandle, nameID, local, flag, local2);
+                AssistantOptionsEditorTable.FreeNetwork(exception, server, sessionId, title, message, style, timeout, wait, local, flag, local2);
                 throw;
             }
         }
@@ -279,7 +273,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// Same pattern as the session list, but keyed by a string and returning
         /// DeviceSetEditorTable elements.
         /// </summary>
-        public static IList<DeviceSetEditorTable> IncreaseReference(string reason)
+        public static IList<DeviceSetEditorTable> EnumerateServers(string domainName)
         {
             IntPtr local = default(IntPtr);
             int reference = default(int);
@@ -287,14 +281,14 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             IList<DeviceSetEditorTable> local2 = default(IList<DeviceSetEditorTable>);
             try
             {
-                flag = (DeploymentEditorTable.IncreaseReference(reason, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x6c)) ? true : false;
+                flag = (DeploymentEditorTable.IncreaseReference(domainName, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x6c)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
                 }
                 try
                 {
-                    local2 = IncreaseReference<DeviceSetEditorTable>(local, reference);
+                    local2 = PtrToStructureList<DeviceSetEditorTable>(local, reference);
                 }
                 finally
                 {
@@ -304,37 +298,37 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.FormatDirectory(exception, reason, local, reference, flag, local2);
+                AssistantOptionsEditorTable.FormatDirectory(exception, domainName, local, reference, flag, local2);
                 throw;
             }
         }
 
         /// <summary>
-        /// Reads previousGenerator consecutive structs starting at e; the stride is the marshaled
-        /// size of reason.
+        /// Reads count consecutive structs starting at pointer; the stride is the marshaled size
+        /// of T.
         /// </summary>
-        private static IList<reason> IncreaseReference<reason>(IntPtr e, int previousGenerator) where reason : struct
+        private static IList<T> PtrToStructureList<T>(IntPtr pointer, int count) where T : struct
         {
-            List<reason> local = default(List<reason>);
+            List<T> local = default(List<T>);
             long number = default(long);
             int reference = default(int);
             int local2 = default(int);
-            reason local3 = default(reason);
+            T local3 = default(T);
             bool local4 = default(bool);
-            IList<reason> local5 = default(IList<reason>);
+            IList<T> local5 = default(IList<T>);
             try
             {
-                local = new List<reason>();
+                local = new List<T>();
                 // The address is held as a long so it can be advanced byte by byte on both 32-bit
                 // and 64-bit processes.
-                number = ToolbarAttributeEditorTable.IncreaseReference(ref e);
-                reference = CommandLoaderEditorTable.IncreaseReference(ImageLoaderEditorTable.IncreaseReference(typeof(reason).TypeHandle));
+                number = ToolbarAttributeEditorTable.IncreaseReference(ref pointer);
+                reference = CommandLoaderEditorTable.IncreaseReference(ImageLoaderEditorTable.IncreaseReference(typeof(T).TypeHandle));
                 local2 = TextFileTypeEditorTable.IncreaseReference(0x70);
-                while ((local4 = local2 < previousGenerator))
+                while ((local4 = local2 < count))
                 {
-                    local3 = (reason) NodeListEditorTable.IncreaseReference(new IntPtr(number), ImageLoaderEditorTable.IncreaseReference(typeof(reason).TypeHandle));
+                    local3 = (T) NodeListEditorTable.IncreaseReference(new IntPtr(number), ImageLoaderEditorTable.IncreaseReference(typeof(T).TypeHandle));
                     local.Add(local3);
-                    // With a 12-byte struct, elements are read at e, e+12, e+24 and so on.
+                    // With a 12-byte struct, elements are read at pointer, pointer+12, pointer+24 and so on.
                     number += reference;
                     local2 += TextFileTypeEditorTable.IncreaseReference(0x74);
                 }
@@ -343,16 +337,16 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.QuoteAspect(exception, e, previousGenerator, local, number, reference, local2, local3, local4, local5);
+                AssistantOptionsEditorTable.QuoteAspect(exception, pointer, count, local, number, reference, local2, local3, local4, local5);
                 throw;
             }
         }
 
         /// <summary>
-        /// Enumerates processes and invokes previousGenerator only for those whose ProcessId,
+        /// Enumerates processes and invokes callback only for those whose ProcessId,
         /// compared as unsigned, exceeds a constant.
         /// </summary>
-        public static void IncreaseReference(ITerminalServerHandle reason, DockingPaneListEditorTable previousGenerator)
+        public static void ForEachProcessInfo(ITerminalServerHandle server, ProcessCallback callback)
         {
             IntPtr local = default(IntPtr);
             int reference = default(int);
@@ -363,14 +357,14 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag2 = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.ListSymbol(QueueConverterEditorTable.IncreaseReference(reason), TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80)) ? true : false;
+                flag = (DeploymentEditorTable.ListSymbol(QueueConverterEditorTable.IncreaseReference(server), TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
                 }
                 try
                 {
-                    local2 = IncreaseReference<WTS_PROCESS_INFO>(local, reference);
+                    local2 = PtrToStructureList<WTS_PROCESS_INFO>(local, reference);
                     local3 = DeviceQueueEditorTable.IncreaseReference(local2);
                     try
                     {
@@ -380,7 +374,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                             flag2 = (((uint) local4.ProcessId) > (uint) TextFileTypeEditorTable.IncreaseReference(0x84)) ? true : false;
                             if (flag2)
                             {
-                                SelectionInfoEditorTable.IncreaseReference(previousGenerator, local4);
+                                SelectionInfoEditorTable.IncreaseReference(callback, local4);
                             }
                         }
                     }
@@ -398,17 +392,17 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.QuoteAspect(exception, reason, previousGenerator, local, reference, flag, local2, local3, local4, flag2);
+                AssistantOptionsEditorTable.QuoteAspect(exception, server, callback, local, reference, flag, local2, local3, local4, flag2);
                 throw;
             }
         }
 
-        public static void IncreaseReference(ITerminalServerHandle reason, int previousGenerator, int childAddress)
+        public static void TerminateProcess(ITerminalServerHandle server, int processId, int exitCode)
         {
             bool flag = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(reason), previousGenerator, childAddress) == TextFileTypeEditorTable.IncreaseReference(0x88)) ? true : false;
+                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -416,34 +410,34 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, reason, previousGenerator, childAddress, flag);
+                AssistantOptionsEditorTable.Reduce(exception, server, processId, exitCode, flag);
                 throw;
             }
         }
 
-        public static int ed(ITerminalServerHandle reason, int previousGenerator)
+        public static int GetClientBuildNumber(ITerminalServerHandle server, int sessionId)
         {
-            NetworkCollectionEditorTable<int> local = null;
+            BufferConverter<int> local = null;
             int local2 = default(int);
             try
             {
                 local = local ?? ((mem, count) => AssistantConverterEditorTable.IncreaseReference(mem));
-                local2 = IncreaseReference<int>(reason, previousGenerator, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x8c), local);
+                local2 = QuerySessionInformation<int>(server, sessionId, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x8c), local);
                 return local2;
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, reason, previousGenerator, local, local2);
+                AssistantOptionsEditorTable.Reduce(exception, server, sessionId, local, local2);
                 throw;
             }
         }
 
-        public static void ee(ITerminalServerHandle reason, int previousGenerator)
+        public static void ShutdownSystem(ITerminalServerHandle server, int shutdownFlag)
         {
             bool flag = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(reason), previousGenerator) == TextFileTypeEditorTable.IncreaseReference(0x90)) ? true : false;
+                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -451,7 +445,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.ListSymbol(exception, reason, previousGenerator, flag);
+                AssistantOptionsEditorTable.ListSymbol(exception, server, shutdownFlag, flag);
                 throw;
             }
         }
@@ -460,14 +454,14 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// Converts a raw long to DateTime?; a value equal to the constant gives null instead of a
         /// date.
         /// </summary>
-        public static DateTime? IncreaseReference(long reason)
+        public static DateTime? FileTimeToDateTime(long fileTime)
         {
             bool flag = default(bool);
             DateTime? local = default(DateTime?);
             DateTime? local2 = default(DateTime?);
             try
             {
-                flag = reason == TextFileTypeEditorTable.IncreaseReference(0x94);
+                flag = fileTime == TextFileTypeEditorTable.IncreaseReference(0x94);
                 if (flag)
                 {
                     LineContextEditorTable.IncreaseReference(ref local);
@@ -475,13 +469,13 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 }
                 else
                 {
-                    local2 = new DateTime?(FunctionTreeEditorTable.IncreaseReference(reason));
+                    local2 = new DateTime?(FunctionTreeEditorTable.IncreaseReference(fileTime));
                 }
                 return local2;
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, reason, flag, local, local2);
+                AssistantOptionsEditorTable.Reduce(exception, fileTime, flag, local, local2);
                 throw;
             }
         }
@@ -491,17 +485,17 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static T QuerySessionInformationForStruct<T>(ITerminalServerHandle server, int sessionId, WTS_INFO_CLASS infoClass) where T : struct
         {
-            return IncreaseReference<T>(server, sessionId, infoClass, (mem, count) => (T) NodeListEditorTable.IncreaseReference(mem, typeof(T)));
+            return QuerySessionInformation<T>(server, sessionId, infoClass, (mem, count) => (T) NodeListEditorTable.IncreaseReference(mem, typeof(T)));
         }
 
         /// <summary>
         /// Callback invoked once per process that passes the ProcessId check.
         /// </summary>
-        public delegate void DockingPaneListEditorTable(WTS_PROCESS_INFO processInfo);
+        public delegate void ProcessCallback(WTS_PROCESS_INFO processInfo);
         /// <summary>
         /// Receives the native buffer and its byte count; the pointer is not valid after the
         /// converter returns.
         /// </summary>
-        private delegate reason NetworkCollectionEditorTable<reason>(IntPtr mem, int returnedBytes);
+        private delegate T BufferConverter<T>(IntPtr mem, int returnedBytes);
     }
 }

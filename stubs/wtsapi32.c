@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows terminal server API (wtsapi32.dll), built as libwtsapi32.so for Mono.
- * It exports the WTS functions that the module's DeploymentEditorTable calls, and only those.
+ * It exports the WTS functions that the module's WtsNativeMethods calls, and only those.
  *
  * The servers, sessions and processes live in a plain text state file named by the environment
  * variable WTS_STATE_FILE (see state/sample.state). Every call reads the file, and a call that

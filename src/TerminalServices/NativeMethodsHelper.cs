@@ -8,7 +8,7 @@ using Cassia.Impl;
 namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
     /// <summary>
-    /// Static wrappers over calls made through DeploymentEditorTable. Every catch passes the
+    /// Static wrappers over calls made through WtsNativeMethods. Every catch passes the
     /// arguments and locals to AssistantOptionsEditorTable and then rethrows with throw;, so the
     /// original exception and its stack trace reach the caller.
     /// </summary>
@@ -52,7 +52,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // oldAddr and reference are filled by this call; when flag is false the buffer is
                 // never read or freed here.
-                flag = DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), sessionId, infoClass, out oldAddr, out reference);
+                flag = WtsNativeMethods.WTSQuerySessionInformation(QueueConverterEditorTable.IncreaseReference(server), sessionId, infoClass, out oldAddr, out reference);
                 if (flag)
                 {
                     try
@@ -64,7 +64,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                     {
                         // Runs even when the converter throws, so the buffer is released on every
                         // path after a successful call.
-                        DeploymentEditorTable.IncreaseReference(oldAddr);
+                        WtsNativeMethods.WTSFreeMemory(oldAddr);
                     }
                 }
                 // Reached only when the call above reported failure.
@@ -114,7 +114,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 EmulatorCollectionEditorTable.IncreaseReference(ref local);
                 // The comparison is unsigned, so a result that would be negative as an int counts
                 // as larger than the threshold.
-                flag = ((uint) DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), sessionId, TextFileTypeEditorTable.IncreaseReference(0x38), ref local, CommandLoaderEditorTable.IncreaseReference(ImageLoaderEditorTable.IncreaseReference(EmulatorSetEditorTable.IncreaseReference())), ref reference)) > (uint) TextFileTypeEditorTable.IncreaseReference(0x3c);
+                flag = ((uint) WtsNativeMethods.WinStationQueryInformationW(QueueConverterEditorTable.IncreaseReference(server), sessionId, TextFileTypeEditorTable.IncreaseReference(0x38), ref local, CommandLoaderEditorTable.IncreaseReference(ImageLoaderEditorTable.IncreaseReference(EmulatorSetEditorTable.IncreaseReference())), ref reference)) > (uint) TextFileTypeEditorTable.IncreaseReference(0x3c);
                 if (flag)
                 {
                     local2 = local;
@@ -180,7 +180,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             try
             {
                 // flag true means the call failed, and no buffer is read or freed in that case.
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54)) ? true : false;
+                flag = (WtsNativeMethods.WTSEnumerateSessions(QueueConverterEditorTable.IncreaseReference(server), TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -192,7 +192,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 finally
                 {
                     // Runs whether or not reading the elements succeeds.
-                    DeploymentEditorTable.IncreaseReference(local);
+                    WtsNativeMethods.WTSFreeMemory(local);
                 }
                 return local2;
             }
@@ -208,7 +208,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58)) ? true : false;
+                flag = (WtsNativeMethods.WTSLogoffSession(QueueConverterEditorTable.IncreaseReference(server), sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -226,7 +226,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.ListSymbol(QueueConverterEditorTable.IncreaseReference(server), sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c)) ? true : false;
+                flag = (WtsNativeMethods.WTSDisconnectSession(QueueConverterEditorTable.IncreaseReference(server), sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -254,7 +254,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 message = message ?? string.Empty;
                 // Lengths are passed in bytes: a count of 5 from SymbolProviderEditorTable with a
                 // char size of 2 gives 10.
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), sessionId, title, SymbolProviderEditorTable.IncreaseReference(title) * Marshal.SystemDefaultCharSize, message, SymbolProviderEditorTable.IncreaseReference(message) * Marshal.SystemDefaultCharSize, style, timeout, out local, wait) == TextFileTypeEditorTable.IncreaseReference(0x60)) ? true : false;
+                flag = (WtsNativeMethods.WTSSendMessage(QueueConverterEditorTable.IncreaseReference(server), sessionId, title, SymbolProviderEditorTable.IncreaseReference(title) * Marshal.SystemDefaultCharSize, message, SymbolProviderEditorTable.IncreaseReference(message) * Marshal.SystemDefaultCharSize, style, timeout, out local, wait) == TextFileTypeEditorTable.IncreaseReference(0x60)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -281,7 +281,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             IList<DeviceSetEditorTable> local2 = default(IList<DeviceSetEditorTable>);
             try
             {
-                flag = (DeploymentEditorTable.IncreaseReference(domainName, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x6c)) ? true : false;
+                flag = (WtsNativeMethods.WTSEnumerateServers(domainName, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x6c)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -292,7 +292,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 }
                 finally
                 {
-                    DeploymentEditorTable.IncreaseReference(local);
+                    WtsNativeMethods.WTSFreeMemory(local);
                 }
                 return local2;
             }
@@ -357,7 +357,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag2 = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.ListSymbol(QueueConverterEditorTable.IncreaseReference(server), TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80)) ? true : false;
+                flag = (WtsNativeMethods.WTSEnumerateProcesses(QueueConverterEditorTable.IncreaseReference(server), TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -387,7 +387,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 }
                 finally
                 {
-                    DeploymentEditorTable.IncreaseReference(local);
+                    WtsNativeMethods.WTSFreeMemory(local);
                 }
             }
             catch (Exception exception)
@@ -402,7 +402,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88)) ? true : false;
+                flag = (WtsNativeMethods.WTSTerminateProcess(QueueConverterEditorTable.IncreaseReference(server), processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();
@@ -437,7 +437,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (DeploymentEditorTable.IncreaseReference(QueueConverterEditorTable.IncreaseReference(server), shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90)) ? true : false;
+                flag = (WtsNativeMethods.WTSShutdownSystem(QueueConverterEditorTable.IncreaseReference(server), shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90)) ? true : false;
                 if (flag)
                 {
                     throw PathConverterEditorTable.IncreaseReference();

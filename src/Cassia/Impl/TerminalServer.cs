@@ -34,7 +34,7 @@ namespace Cassia.Impl
             {
                 return;
             }
-            _handle = DeploymentEditorTable.WTSOpenServer(_serverName);
+            _handle = WtsNativeMethods.WTSOpenServer(_serverName);
             if (_handle == IntPtr.Zero)
             {
                 throw new Win32Exception();
@@ -45,7 +45,7 @@ namespace Cassia.Impl
         {
             if (_handle != IntPtr.Zero)
             {
-                DeploymentEditorTable.WTSCloseServer(_handle);
+                WtsNativeMethods.WTSCloseServer(_handle);
                 _handle = IntPtr.Zero;
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using Cassia;
@@ -26,7 +27,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             try
             {
                 // factory is always null at this point, so the ?? always builds the lambda.
-                factory = factory ?? ((mem, count) => (ConnectionState) AssistantConverterEditorTable.IncreaseReference(mem));
+                factory = factory ?? ((mem, count) => (ConnectionState) Marshal.ReadInt32(mem));
                 reference = QuerySessionInformation<ConnectionState>(server, sessionId, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x30), factory);
                 return reference;
             }
@@ -39,7 +40,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
         /// <summary>
         /// On success the returned buffer goes to converter and is then released. On failure it
-        /// throws whatever PathConverterEditorTable returns. The converter must copy what it needs,
+        /// throws a Win32Exception of the last error. The converter must copy what it needs,
         /// because the buffer is freed as soon as it returns.
         /// </summary>
         private static T QuerySessionInformation<T>(ITerminalServerHandle server, int sessionId, WTS_INFO_CLASS infoClass, BufferConverter<T> converter)
@@ -52,7 +53,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // oldAddr and reference are filled by this call; when flag is false the buffer is
                 // never read or freed here.
-                flag = WtsNativeMethods.WTSQuerySessionInformation(QueueConverterEditorTable.IncreaseReference(server), sessionId, infoClass, out oldAddr, out reference);
+                flag = WtsNativeMethods.WTSQuerySessionInformation(server.Handle, sessionId, infoClass, out oldAddr, out reference);
                 if (flag)
                 {
                     try
@@ -68,7 +69,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                     }
                 }
                 // Reached only when the call above reported failure.
-                throw PathConverterEditorTable.IncreaseReference();
+                throw new Win32Exception();
             }
             catch (Exception exception)
             {
@@ -87,7 +88,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             string local2 = default(string);
             try
             {
-                local = local ?? ((mem, count) => IconDictionaryEditorTable.IncreaseReference(mem));
+                local = local ?? ((mem, count) => Marshal.PtrToStringAuto(mem));
                 local2 = QuerySessionInformation<string>(server, sessionId, infoClass, local);
                 return local2;
             }
@@ -100,7 +101,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
         /// <summary>
         /// Fills a WINSTATIONINFORMATIONW passed by ref; its size goes in as the byte count
-        /// taken from EmulatorSetEditorTable.
+        /// of its marshaled size.
         /// </summary>
         public static WINSTATIONINFORMATIONW GetWinStationInformation(ITerminalServerHandle server, int sessionId)
         {
@@ -111,17 +112,17 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             try
             {
                 reference = TextFileTypeEditorTable.IncreaseReference(0x34);
-                EmulatorCollectionEditorTable.IncreaseReference(ref local);
+                local = new WINSTATIONINFORMATIONW();
                 // The comparison is unsigned, so a result that would be negative as an int counts
                 // as larger than the threshold.
-                flag = ((uint) WtsNativeMethods.WinStationQueryInformationW(QueueConverterEditorTable.IncreaseReference(server), sessionId, TextFileTypeEditorTable.IncreaseReference(0x38), ref local, CommandLoaderEditorTable.IncreaseReference(ImageLoaderEditorTable.IncreaseReference(EmulatorSetEditorTable.IncreaseReference())), ref reference)) > (uint) TextFileTypeEditorTable.IncreaseReference(0x3c);
+                flag = ((uint) WtsNativeMethods.WinStationQueryInformationW(server.Handle, sessionId, TextFileTypeEditorTable.IncreaseReference(0x38), ref local, Marshal.SizeOf(typeof(WINSTATIONINFORMATIONW)), ref reference)) > (uint) TextFileTypeEditorTable.IncreaseReference(0x3c);
                 if (flag)
                 {
                     local2 = local;
                 }
                 else
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
                 return local2;
             }
@@ -148,7 +149,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 flag = (fileTime.dwHighDateTime != 0) ? (TextFileTypeEditorTable.IncreaseReference(0x44) != 0) : (fileTime.dwLowDateTime == TextFileTypeEditorTable.IncreaseReference(0x40));
                 if (flag)
                 {
-                    LineContextEditorTable.IncreaseReference(ref local);
+                    local = null;
                     local2 = local;
                 }
                 else
@@ -156,7 +157,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                     // The low word goes through uint before widening, so a value with its top bit
                     // set is not sign-extended: -1 becomes 4294967295, not -1.
                     left = (((long) fileTime.dwHighDateTime) << TextFileTypeEditorTable.IncreaseReference(0x48)) + (long) (uint) fileTime.dwLowDateTime;
-                    local2 = new DateTime?(FunctionTreeEditorTable.IncreaseReference(left));
+                    local2 = new DateTime?(DateTime.FromFileTimeUtc(left));
                 }
                 return local2;
             }
@@ -180,10 +181,10 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             try
             {
                 // flag true means the call failed, and no buffer is read or freed in that case.
-                flag = (WtsNativeMethods.WTSEnumerateSessions(QueueConverterEditorTable.IncreaseReference(server), TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54)) ? true : false;
+                flag = (WtsNativeMethods.WTSEnumerateSessions(server.Handle, TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54)) ? true : false;
                 if (flag)
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
                 try
                 {
@@ -208,10 +209,10 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSLogoffSession(QueueConverterEditorTable.IncreaseReference(server), sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58)) ? true : false;
+                flag = (WtsNativeMethods.WTSLogoffSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58)) ? true : false;
                 if (flag)
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
             }
             catch (Exception exception)
@@ -226,10 +227,10 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSDisconnectSession(QueueConverterEditorTable.IncreaseReference(server), sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c)) ? true : false;
+                flag = (WtsNativeMethods.WTSDisconnectSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c)) ? true : false;
                 if (flag)
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
             }
             catch (Exception exception)
@@ -252,12 +253,12 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 title = title ?? string.Empty;
                 message = message ?? string.Empty;
-                // Lengths are passed in bytes: a count of 5 from SymbolProviderEditorTable with a
+                // Lengths are passed in bytes: a length of 5 with a
                 // char size of 2 gives 10.
-                flag = (WtsNativeMethods.WTSSendMessage(QueueConverterEditorTable.IncreaseReference(server), sessionId, title, SymbolProviderEditorTable.IncreaseReference(title) * Marshal.SystemDefaultCharSize, message, SymbolProviderEditorTable.IncreaseReference(message) * Marshal.SystemDefaultCharSize, style, timeout, out local, wait) == TextFileTypeEditorTable.IncreaseReference(0x60)) ? true : false;
+                flag = (WtsNativeMethods.WTSSendMessage(server.Handle, sessionId, title, title.Length * Marshal.SystemDefaultCharSize, message, message.Length * Marshal.SystemDefaultCharSize, style, timeout, out local, wait) == TextFileTypeEditorTable.IncreaseReference(0x60)) ? true : false;
                 if (flag)
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
                 local2 = local;
                 return local2;
@@ -271,24 +272,24 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
         /// <summary>
         /// Same pattern as the session list, but keyed by a string and returning
-        /// DeviceSetEditorTable elements.
+        /// WTS_SERVER_INFO elements.
         /// </summary>
-        public static IList<DeviceSetEditorTable> EnumerateServers(string domainName)
+        public static IList<WTS_SERVER_INFO> EnumerateServers(string domainName)
         {
             IntPtr local = default(IntPtr);
             int reference = default(int);
             bool flag = default(bool);
-            IList<DeviceSetEditorTable> local2 = default(IList<DeviceSetEditorTable>);
+            IList<WTS_SERVER_INFO> local2 = default(IList<WTS_SERVER_INFO>);
             try
             {
                 flag = (WtsNativeMethods.WTSEnumerateServers(domainName, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x6c)) ? true : false;
                 if (flag)
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
                 try
                 {
-                    local2 = PtrToStructureList<DeviceSetEditorTable>(local, reference);
+                    local2 = PtrToStructureList<WTS_SERVER_INFO>(local, reference);
                 }
                 finally
                 {
@@ -321,12 +322,12 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 local = new List<T>();
                 // The address is held as a long so it can be advanced byte by byte on both 32-bit
                 // and 64-bit processes.
-                number = ToolbarAttributeEditorTable.IncreaseReference(ref pointer);
-                reference = CommandLoaderEditorTable.IncreaseReference(ImageLoaderEditorTable.IncreaseReference(typeof(T).TypeHandle));
+                number = pointer.ToInt64();
+                reference = Marshal.SizeOf(typeof(T));
                 local2 = TextFileTypeEditorTable.IncreaseReference(0x70);
                 while ((local4 = local2 < count))
                 {
-                    local3 = (T) NodeListEditorTable.IncreaseReference(new IntPtr(number), ImageLoaderEditorTable.IncreaseReference(typeof(T).TypeHandle));
+                    local3 = (T) Marshal.PtrToStructure(new IntPtr(number), typeof(T));
                     local.Add(local3);
                     // With a 12-byte struct, elements are read at pointer, pointer+12, pointer+24 and so on.
                     number += reference;
@@ -357,24 +358,24 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag2 = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSEnumerateProcesses(QueueConverterEditorTable.IncreaseReference(server), TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80)) ? true : false;
+                flag = (WtsNativeMethods.WTSEnumerateProcesses(server.Handle, TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80)) ? true : false;
                 if (flag)
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
                 try
                 {
                     local2 = PtrToStructureList<WTS_PROCESS_INFO>(local, reference);
-                    local3 = DeviceQueueEditorTable.IncreaseReference(local2);
+                    local3 = local2.GetEnumerator();
                     try
                     {
-                        while (DockingPaneDesignerEditorTable.IncreaseReference(local3))
+                        while (local3.MoveNext())
                         {
-                            local4 = IconEditorEditorTable.IncreaseReference(local3);
+                            local4 = local3.Current;
                             flag2 = (((uint) local4.ProcessId) > (uint) TextFileTypeEditorTable.IncreaseReference(0x84)) ? true : false;
                             if (flag2)
                             {
-                                SelectionInfoEditorTable.IncreaseReference(callback, local4);
+                                callback(local4);
                             }
                         }
                     }
@@ -382,7 +383,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                     {
                         // The inner finally runs first, so the enumerator is released before the
                         // native buffer.
-                        if (local3 != null) ProjectCollectionEditorTable.IncreaseReference(local3);
+                        if (local3 != null) local3.Dispose();
                     }
                 }
                 finally
@@ -402,10 +403,10 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSTerminateProcess(QueueConverterEditorTable.IncreaseReference(server), processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88)) ? true : false;
+                flag = (WtsNativeMethods.WTSTerminateProcess(server.Handle, processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88)) ? true : false;
                 if (flag)
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
             }
             catch (Exception exception)
@@ -421,7 +422,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             int local2 = default(int);
             try
             {
-                local = local ?? ((mem, count) => AssistantConverterEditorTable.IncreaseReference(mem));
+                local = local ?? ((mem, count) => Marshal.ReadInt32(mem));
                 local2 = QuerySessionInformation<int>(server, sessionId, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x8c), local);
                 return local2;
             }
@@ -437,10 +438,10 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSShutdownSystem(QueueConverterEditorTable.IncreaseReference(server), shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90)) ? true : false;
+                flag = (WtsNativeMethods.WTSShutdownSystem(server.Handle, shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90)) ? true : false;
                 if (flag)
                 {
-                    throw PathConverterEditorTable.IncreaseReference();
+                    throw new Win32Exception();
                 }
             }
             catch (Exception exception)
@@ -464,12 +465,12 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 flag = fileTime == TextFileTypeEditorTable.IncreaseReference(0x94);
                 if (flag)
                 {
-                    LineContextEditorTable.IncreaseReference(ref local);
+                    local = null;
                     local2 = local;
                 }
                 else
                 {
-                    local2 = new DateTime?(FunctionTreeEditorTable.IncreaseReference(fileTime));
+                    local2 = new DateTime?(DateTime.FromFileTimeUtc(fileTime));
                 }
                 return local2;
             }
@@ -485,7 +486,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static T QuerySessionInformationForStruct<T>(ITerminalServerHandle server, int sessionId, WTS_INFO_CLASS infoClass) where T : struct
         {
-            return QuerySessionInformation<T>(server, sessionId, infoClass, (mem, count) => (T) NodeListEditorTable.IncreaseReference(mem, typeof(T)));
+            return QuerySessionInformation<T>(server, sessionId, infoClass, (mem, count) => (T) Marshal.PtrToStructure(mem, typeof(T)));
         }
 
         /// <summary>

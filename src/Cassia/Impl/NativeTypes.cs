@@ -102,4 +102,14 @@ namespace Cassia.Impl
         public string UserName;
         public FILETIME CurrentTime;
     }
+
+    /// <summary>
+    /// An element of WTSEnumerateServers' list.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    public struct WTS_SERVER_INFO
+    {
+        [MarshalAs(UnmanagedType.LPTStr)]
+        public string ServerName;
+    }
 }

@@ -46,8 +46,8 @@ namespace Security.Tests
             var error = FailANativeCall();
             string withValues = StatePath + ".report", withoutValues = StatePath + ".short";
 
-            Assert.True(AssistantOptionsEditorTable.IncreaseReference(true, withValues));
-            Assert.True(AssistantOptionsEditorTable.IncreaseReference(false, withoutValues));
+            Assert.True(ErrorReport.Export(true, withValues));
+            Assert.True(ErrorReport.Export(false, withoutValues));
 
             string report = File.ReadAllText(withValues);
             File.Delete(withValues);

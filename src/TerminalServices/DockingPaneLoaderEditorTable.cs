@@ -56,7 +56,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 			catch (Exception ex)
 			{
 				// Records the exception along with the local state, then rethrows it unchanged.
-				AssistantOptionsEditorTable.ListSymbol(ex, assembly, name, commaIndex);
+				ErrorReport.Capture(ex, assembly, name, commaIndex);
 				throw;
 			}
 		}
@@ -114,7 +114,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 			}
 			catch (Exception ex)
 			{
-				AssistantOptionsEditorTable.ExitToolbox(ex, assembly, name, tokenIndex, tokenText, tokenValue, tokenBytes, result);
+				ErrorReport.Capture(ex, assembly, name, tokenIndex, tokenText, tokenValue, tokenBytes, result);
 				throw;
 			}
 		}
@@ -140,7 +140,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 			}
 			catch (Exception ex)
 			{
-				AssistantOptionsEditorTable.ListSymbol(ex, stream, result, lockObject);
+				ErrorReport.Capture(ex, stream, result, lockObject);
 				throw;
 			}
 		}
@@ -164,7 +164,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 			}
 			catch (Exception ex)
 			{
-				AssistantOptionsEditorTable.ListSymbol(ex, token, stream, result);
+				ErrorReport.Capture(ex, token, stream, result);
 				throw;
 			}
 		}
@@ -342,7 +342,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 				values[22] = raw;
 				values[23] = ivBytes;
 				values[24] = ivIndex;
-				AssistantOptionsEditorTable.IncreaseReference(ex, values);
+				ErrorReport.Capture(ex, values);
 				throw;
 			}
 		}

@@ -44,7 +44,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // A failure to start the thread is reported through the same completion path as a
                 // failed test.
-                OnTestCompleted(null, new SymbolTreeEditorTable(true, ex));
+                OnTestCompleted(null, new TestResultEventArgs(true, ex));
             }
         }
 
@@ -54,22 +54,22 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // Any exception thrown on the worker thread is caught here and routed to
                 // OnTestCompleted instead of ending the process.
-                bool passed = AssistantOptionsEditorTable.IncreaseReference(this.Settings.IsActive);
-                OnTestCompleted(null, new SymbolTreeEditorTable(passed, null));
+                bool passed = ErrorReport.Send(this.Settings.IsActive);
+                OnTestCompleted(null, new TestResultEventArgs(passed, null));
             }
             catch (Exception ex)
             {
-                OnTestCompleted(null, new SymbolTreeEditorTable(true, ex));
+                OnTestCompleted(null, new TestResultEventArgs(true, ex));
             }
         }
 
-        private ResourceScopeEditorTable statusCallback;
-        private ResourceScopeEditorTable resultCallback;
+        private TestResultEventHandler statusCallback;
+        private TestResultEventHandler resultCallback;
         /// <summary>
         /// Called from the worker thread; Invoke marshals the result onto the UI thread. Exceptions
         /// are swallowed, so a call after the form handle is gone does nothing.
         /// </summary>
-        private void OnTestCompleted(object sender, SymbolTreeEditorTable e)
+        private void OnTestCompleted(object sender, TestResultEventArgs e)
         {
             try
             {
@@ -85,18 +85,18 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// Runs on the UI thread. On success Cancel reverts to its normal text; otherwise the label
         /// shows the exception message.
         /// </summary>
-        private void ShowTestResult(object sender, SymbolTreeEditorTable e)
+        private void ShowTestResult(object sender, TestResultEventArgs e)
         {
             try
             {
-                if (e.IncreaseReference == null)
+                if (e.Error == null)
                 {
                     this.btnCancel.Text = DialogTexts.CancelText;
                     this.labelTest.Text = DialogTexts.ResultText;
                 }
                 else
                 {
-                    this.labelTest.Text = e.IncreaseReference.Message;
+                    this.labelTest.Text = e.Error.Message;
                     this.btnOk.Visible = true;
                     this.btnOk.Text = DialogTexts.RetryText;
                 }
@@ -114,7 +114,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             // Errors during load are swallowed so the dialog still opens.
             try
             {
-                this.FormatDirectory();
+                this.SetInitialDirectory();
                 this.ShowInfoPanel();
             }
             catch
@@ -127,7 +127,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// Points the save dialog at an existing folder: the user's documents when none is set or
         /// the set one does not exist.
         /// </summary>
-        private void FormatDirectory()
+        private void SetInitialDirectory()
         {
             if (string.IsNullOrEmpty(this.Settings.InitialDirectory) || !System.IO.Directory.Exists(this.Settings.InitialDirectory))
             {
@@ -147,8 +147,8 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
                 this.panelInfo.Dock = DockStyle.Fill;
                 this.labelError.Text = this.Settings.ErrorText;
-                this.labelHint.Text = string.Format(DialogTexts.HintFormat, AssistantOptionsEditorTable.a_);
-                this.labelText.Text = string.Format(DialogTexts.TextFormat, AssistantOptionsEditorTable.a_);
+                this.labelHint.Text = string.Format(DialogTexts.HintFormat, ErrorReport.ModuleName);
+                this.labelText.Text = string.Format(DialogTexts.TextFormat, ErrorReport.ModuleName);
 
             }
             catch
@@ -205,7 +205,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 // leaves it open.
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    bool saved = AssistantOptionsEditorTable.IncreaseReference(Settings.IsActive, dlg.FileName);
+                    bool saved = ErrorReport.Export(Settings.IsActive, dlg.FileName);
                     this.Close();
                 }
             }
@@ -213,7 +213,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // Any exception while choosing or saving is shown in a message box and the dialog
                 // stays open.
-                var result = System.Windows.Forms.MessageBox.Show(string.Format(DialogTexts.ErrorMessageFormat, ex.Message), string.Format(DialogTexts.ErrorCaptionFormat, AssistantOptionsEditorTable.a_), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                var result = System.Windows.Forms.MessageBox.Show(string.Format(DialogTexts.ErrorMessageFormat, ex.Message), string.Format(DialogTexts.ErrorCaptionFormat, ErrorReport.ModuleName), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
             }
         }
 
@@ -241,7 +241,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// <summary>
         /// Raised when the port text changes
         /// </summary>
-        private void TextBoxIntPort_TextChanged(object sender, EventArgs e) => AssistantOptionsEditorTable.b_ = textBoxIntPort.Text;
+        private void TextBoxIntPort_TextChanged(object sender, EventArgs e) => ErrorReport.Port = textBoxIntPort.Text;
 /// <summary>
 /// Releases the designer components
 /// </summary>

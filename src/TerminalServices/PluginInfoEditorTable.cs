@@ -10,7 +10,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
     /// <summary>
     /// Static wrappers over calls made through WtsNativeMethods. Every catch passes the
-    /// arguments and locals to AssistantOptionsEditorTable and then rethrows with throw;, so the
+    /// arguments and locals to ErrorReport and then rethrows with throw;, so the
     /// original exception and its stack trace reach the caller.
     /// </summary>
     internal static class NativeMethodsHelper
@@ -33,7 +33,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception e)
             {
-                AssistantOptionsEditorTable.Reduce(e, server, sessionId, factory, reference);
+                ErrorReport.Capture(e, server, sessionId, factory, reference);
                 throw;
             }
         }
@@ -73,7 +73,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.BatchBuildTemplate(exception, server, sessionId, infoClass, converter, reference, oldAddr, flag, local);
+                ErrorReport.Capture(exception, server, sessionId, infoClass, converter, reference, oldAddr, flag, local);
                 throw;
             }
         }
@@ -94,7 +94,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception e)
             {
-                AssistantOptionsEditorTable.FormatDirectory(e, server, sessionId, infoClass, local, local2);
+                ErrorReport.Capture(e, server, sessionId, infoClass, local, local2);
                 throw;
             }
         }
@@ -128,7 +128,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.InsertPage(exception, server, sessionId, reference, local, flag, local2);
+                ErrorReport.Capture(exception, server, sessionId, reference, local, flag, local2);
                 throw;
             }
         }
@@ -163,7 +163,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.FormatDirectory(exception, fileTime, left, flag, local, local2);
+                ErrorReport.Capture(exception, fileTime, left, flag, local, local2);
                 throw;
             }
         }
@@ -199,7 +199,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.FormatDirectory(exception, server, local, reference, flag, local2);
+                ErrorReport.Capture(exception, server, local, reference, flag, local2);
                 throw;
             }
         }
@@ -217,7 +217,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, server, sessionId, wait, flag);
+                ErrorReport.Capture(exception, server, sessionId, wait, flag);
                 throw;
             }
         }
@@ -235,7 +235,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, server, sessionId, wait, flag);
+                ErrorReport.Capture(exception, server, sessionId, wait, flag);
                 throw;
             }
         }
@@ -265,7 +265,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.FreeNetwork(exception, server, sessionId, title, message, style, timeout, wait, local, flag, local2);
+                ErrorReport.Capture(exception, server, sessionId, title, message, style, timeout, wait, local, flag, local2);
                 throw;
             }
         }
@@ -299,7 +299,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.FormatDirectory(exception, domainName, local, reference, flag, local2);
+                ErrorReport.Capture(exception, domainName, local, reference, flag, local2);
                 throw;
             }
         }
@@ -338,7 +338,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.QuoteAspect(exception, pointer, count, local, number, reference, local2, local3, local4, local5);
+                ErrorReport.Capture(exception, pointer, count, local, number, reference, local2, local3, local4, local5);
                 throw;
             }
         }
@@ -393,7 +393,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.QuoteAspect(exception, server, callback, local, reference, flag, local2, local3, local4, flag2);
+                ErrorReport.Capture(exception, server, callback, local, reference, flag, local2, local3, local4, flag2);
                 throw;
             }
         }
@@ -411,7 +411,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, server, processId, exitCode, flag);
+                ErrorReport.Capture(exception, server, processId, exitCode, flag);
                 throw;
             }
         }
@@ -428,7 +428,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, server, sessionId, local, local2);
+                ErrorReport.Capture(exception, server, sessionId, local, local2);
                 throw;
             }
         }
@@ -446,7 +446,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.ListSymbol(exception, server, shutdownFlag, flag);
+                ErrorReport.Capture(exception, server, shutdownFlag, flag);
                 throw;
             }
         }
@@ -476,7 +476,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                AssistantOptionsEditorTable.Reduce(exception, fileTime, flag, local, local2);
+                ErrorReport.Capture(exception, fileTime, flag, local, local2);
                 throw;
             }
         }

@@ -8,41 +8,27 @@ using System.Text;
 namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 {
     /// <summary>
-    /// The error capture that every obfuscated catch calls before its throw;, and the report that
-    /// ExportDialog tests and exports. Each capture method records the failing frame's values in
-    /// the exception's Data, one entry a frame, innermost first.
+    /// The error capture that the native helper's catches call before their throw;, and the report
+    /// that ExportDialog tests and exports. Capture records the failing frame's values in the
+    /// exception's Data, one entry a frame, innermost first.
     /// </summary>
-    internal static class AssistantOptionsEditorTable
+    internal static class ErrorReport
     {
         /// <summary>
         /// The name the dialog shows.
         /// </summary>
-        internal static string a_ = RoyalMGModuleTerminalServices.MODULE_ID_TerminalServices;
+        internal static string ModuleName = RoyalMGModuleTerminalServices.MODULE_ID_TerminalServices;
 
         /// <summary>
         /// The port typed in the dialog.
         /// </summary>
-        internal static string b_;
+        internal static string Port;
 
         private const string FramePrefix = "frame ";
 
         private static Exception lastError;
 
-        public static void ListSymbol(Exception e, params object[] values) => Capture(e, values);
-
-        public static void Reduce(Exception e, params object[] values) => Capture(e, values);
-
-        public static void FormatDirectory(Exception e, params object[] values) => Capture(e, values);
-
-        public static void InsertPage(Exception e, params object[] values) => Capture(e, values);
-
-        public static void BatchBuildTemplate(Exception e, params object[] values) => Capture(e, values);
-
-        public static void QuoteAspect(Exception e, params object[] values) => Capture(e, values);
-
-        public static void FreeNetwork(Exception e, params object[] values) => Capture(e, values);
-
-        private static void Capture(Exception e, object[] values)
+        public static void Capture(Exception e, params object[] values)
         {
             int frame = 0;
             while (e.Data.Contains(FramePrefix + frame))
@@ -58,7 +44,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         private static string Report(bool withValues)
         {
-            var report = new StringBuilder().AppendLine(a_);
+            var report = new StringBuilder().AppendLine(ModuleName);
             Exception error = lastError;
             if (error != null)
             {
@@ -72,15 +58,15 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         }
 
         /// <summary>
-        /// Sends the report to this machine at the port in b_; throws with the reason when it is
+        /// Sends the report to this machine at the port in Port; throws with the reason when it is
         /// not accepted.
         /// </summary>
-        public static bool IncreaseReference(bool withValues)
+        public static bool Send(bool withValues)
         {
             byte[] report = Encoding.UTF8.GetBytes(Report(withValues));
             using (var client = new TcpClient())
             {
-                client.Connect(IPAddress.Loopback, int.Parse(b_));
+                client.Connect(IPAddress.Loopback, int.Parse(Port));
                 client.GetStream().Write(report, 0, report.Length);
             }
             return true;
@@ -89,7 +75,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// <summary>
         /// Writes the report to the file.
         /// </summary>
-        public static bool IncreaseReference(bool withValues, string fileName)
+        public static bool Export(bool withValues, string fileName)
         {
             File.WriteAllText(fileName, Report(withValues));
             return true;
@@ -97,19 +83,19 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
     }
 
     /// <summary>
-    /// The outcome of the dialog's test: IncreaseReference is the failure, null when it passed.
+    /// The outcome of the dialog's test: Error is the failure, null when it passed.
     /// </summary>
-    internal sealed class SymbolTreeEditorTable : EventArgs
+    internal sealed class TestResultEventArgs : EventArgs
     {
         public readonly bool Completed;
-        public readonly Exception IncreaseReference;
+        public readonly Exception Error;
 
-        public SymbolTreeEditorTable(bool completed, Exception failure)
+        public TestResultEventArgs(bool completed, Exception failure)
         {
             this.Completed = completed;
-            this.IncreaseReference = failure;
+            this.Error = failure;
         }
     }
 
-    internal delegate void ResourceScopeEditorTable(object sender, SymbolTreeEditorTable e);
+    internal delegate void TestResultEventHandler(object sender, TestResultEventArgs e);
 }

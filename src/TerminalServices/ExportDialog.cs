@@ -74,7 +74,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             try
             {
                 // Invoke blocks the worker until the UI thread has run the callback.
-                var result = this.Invoke(this.resultCallback, new object[] { sender, e });
+                this.Invoke(this.resultCallback, new object[] { sender, e });
             }
             catch
             {
@@ -205,7 +205,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 // leaves it open.
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    bool saved = ErrorReport.Export(Settings.IsActive, dlg.FileName);
+                    ErrorReport.Export(Settings.IsActive, dlg.FileName);
                     this.Close();
                 }
             }
@@ -213,7 +213,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // Any exception while choosing or saving is shown in a message box and the dialog
                 // stays open.
-                var result = System.Windows.Forms.MessageBox.Show(string.Format(DialogTexts.ErrorMessageFormat, ex.Message), string.Format(DialogTexts.ErrorCaptionFormat, ErrorReport.ModuleName), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                System.Windows.Forms.MessageBox.Show(string.Format(DialogTexts.ErrorMessageFormat, ex.Message), string.Format(DialogTexts.ErrorCaptionFormat, ErrorReport.ModuleName), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
             }
         }
 

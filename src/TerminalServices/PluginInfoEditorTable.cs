@@ -181,7 +181,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             try
             {
                 // flag true means the call failed, and no buffer is read or freed in that case.
-                flag = (WtsNativeMethods.WTSEnumerateSessions(server.Handle, TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54)) ? true : false;
+                flag = WtsNativeMethods.WTSEnumerateSessions(server.Handle, TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54);
                 if (flag)
                 {
                     throw new Win32Exception();
@@ -209,7 +209,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSLogoffSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58)) ? true : false;
+                flag = WtsNativeMethods.WTSLogoffSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58);
                 if (flag)
                 {
                     throw new Win32Exception();
@@ -227,7 +227,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSDisconnectSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c)) ? true : false;
+                flag = WtsNativeMethods.WTSDisconnectSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c);
                 if (flag)
                 {
                     throw new Win32Exception();
@@ -255,7 +255,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 message = message ?? string.Empty;
                 // Lengths are passed in bytes: a length of 5 with a
                 // char size of 2 gives 10.
-                flag = (WtsNativeMethods.WTSSendMessage(server.Handle, sessionId, title, title.Length * Marshal.SystemDefaultCharSize, message, message.Length * Marshal.SystemDefaultCharSize, style, timeout, out local, wait) == TextFileTypeEditorTable.IncreaseReference(0x60)) ? true : false;
+                flag = WtsNativeMethods.WTSSendMessage(server.Handle, sessionId, title, title.Length * Marshal.SystemDefaultCharSize, message, message.Length * Marshal.SystemDefaultCharSize, style, timeout, out local, wait) == TextFileTypeEditorTable.IncreaseReference(0x60);
                 if (flag)
                 {
                     throw new Win32Exception();
@@ -282,7 +282,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             IList<WTS_SERVER_INFO> local2 = default(IList<WTS_SERVER_INFO>);
             try
             {
-                flag = (WtsNativeMethods.WTSEnumerateServers(domainName, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x6c)) ? true : false;
+                flag = WtsNativeMethods.WTSEnumerateServers(domainName, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x6c);
                 if (flag)
                 {
                     throw new Win32Exception();
@@ -358,7 +358,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag2 = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSEnumerateProcesses(server.Handle, TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80)) ? true : false;
+                flag = WtsNativeMethods.WTSEnumerateProcesses(server.Handle, TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80);
                 if (flag)
                 {
                     throw new Win32Exception();
@@ -372,7 +372,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                         while (local3.MoveNext())
                         {
                             local4 = local3.Current;
-                            flag2 = (((uint) local4.ProcessId) > (uint) TextFileTypeEditorTable.IncreaseReference(0x84)) ? true : false;
+                            flag2 = ((uint) local4.ProcessId) > (uint) TextFileTypeEditorTable.IncreaseReference(0x84);
                             if (flag2)
                             {
                                 callback(local4);
@@ -403,7 +403,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSTerminateProcess(server.Handle, processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88)) ? true : false;
+                flag = WtsNativeMethods.WTSTerminateProcess(server.Handle, processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88);
                 if (flag)
                 {
                     throw new Win32Exception();
@@ -438,7 +438,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             bool flag = default(bool);
             try
             {
-                flag = (WtsNativeMethods.WTSShutdownSystem(server.Handle, shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90)) ? true : false;
+                flag = WtsNativeMethods.WTSShutdownSystem(server.Handle, shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90);
                 if (flag)
                 {
                     throw new Win32Exception();

@@ -398,11 +398,8 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             string keyName = GetCacheKey(req, name, query);
 
             // Cache locking object
-            object l = cacheLock;
-            bool lockTaken = false;
-            try
+            lock (cacheLock)
             {
-                Monitor.Enter(l, ref lockTaken);
                 // Check if we have a cache hit
                 if (cacheEnabled && cache.ContainsKey(keyName))
                 {
@@ -430,13 +427,6 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                     return newFetch;
                 }
             }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(l);
-                }
-            }
         }
 
         static void RemoveExpiredItems(object state)
@@ -446,11 +436,8 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             TimeSpan maxLifetime = new TimeSpan(0, 1, 0);
 
             // Cache locking object
-            object l = cacheLock;
-            bool lockTaken = false;
-            try
+            lock (cacheLock)
             {
-                Monitor.Enter(l, ref lockTaken);
                 List<string> timedOutKeys = new List<string>();
                 // Expired keys are collected first and removed in a second pass, because removing
                 // entries while enumerating the dictionary would throw.
@@ -469,13 +456,6 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 {
                     // Evicted searchers are only dropped from the dictionary, not disposed.
                     cache.Remove(key);
-                }
-            }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(l);
                 }
             }
 

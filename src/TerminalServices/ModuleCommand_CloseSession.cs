@@ -37,8 +37,8 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
         public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
         {
-            var bResponse = true;
-            // bResponse picks an STA thread (true) or an inline call (false). A value that fails
+            var threaded = true;
+            // threaded picks an STA thread (true) or an inline call (false). A value that fails
             // Boolean conversion picks inline.
             foreach (var arg in Arguments)
             {
@@ -46,11 +46,11 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     try
                     {
-                        bResponse = Convert.ToBoolean(arg.GetValue(request.Arguments));
+                        threaded = Convert.ToBoolean(arg.GetValue(request.Arguments));
                     }
                     catch (Exception ex)
                     {
-                        bResponse = false;
+                        threaded = false;
                     }
                 }
             }
@@ -97,7 +97,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
             try
             {
-                if (bResponse == true)
+                if (threaded == true)
                 {
                     StaThreadRunner.Instance.StartSTAThread(new Action(() =>
                     {
@@ -113,7 +113,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // An inline failure is rethrown as a new exception. A threaded failure is retried
                 // once on a new STA thread, and a second failure propagates.
-                if (bResponse == false)
+                if (threaded == false)
                 {
                     throw new Exception("Could not close session, thread may have gotten killed");
                 }

@@ -36,7 +36,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
 
             var includeEx = false;
-            var bResponse = true;
+            var threaded = true;
             // ParseMetadata stays true when no argument matches, and becomes false when the parsed
             // value cannot be converted to Boolean.
             foreach (var arg in Arguments)
@@ -45,11 +45,11 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     try
                     {
-                        bResponse = Convert.ToBoolean(arg.GetValue(request.Arguments));
+                        threaded = Convert.ToBoolean(arg.GetValue(request.Arguments));
                     }
                     catch (Exception ex)
                     {
-                        bResponse = false;
+                        threaded = false;
                     }
                 }
             }
@@ -78,7 +78,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             response.DefineTableColumn("terminalServer", "terminalServer", typeof(string), true, false);
 
 
-            SessionData.Threaded = bResponse;
+            SessionData.Threaded = threaded;
             SessionData.LastException = null;
             SessionData.ServerName = request.ServerName;
             SessionData.Title = request.DisplayMessage.Title;

@@ -43,8 +43,8 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
         public override void HandleRequest(DraroTecRequest request, ResponseBuilder _response)
         {
-            var bResponse = true;
-            // bResponse stays true when no argument matches, and becomes false when the parsed
+            var threaded = true;
+            // threaded stays true when no argument matches, and becomes false when the parsed
             // value cannot be converted to Boolean.
             foreach (var arg in Arguments)
             {
@@ -52,11 +52,11 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                 {
                     try
                     {
-                        bResponse = Convert.ToBoolean(arg.GetValue(request.Arguments));
+                        threaded = Convert.ToBoolean(arg.GetValue(request.Arguments));
                     }
                     catch (Exception ex)
                     {
-                        bResponse = false;
+                        threaded = false;
                     }
                 }
             }
@@ -74,7 +74,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
             try
             {
-                if (bResponse == true)
+                if (threaded == true)
                 {
                     StaThreadRunner.Instance.StartSTAThread(new Action(() =>
                     {
@@ -90,7 +90,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             {
                 // An inline failure is rethrown. A threaded failure is retried once on a new STA
                 // thread, and a second failure propagates to the caller.
-                if(bResponse == false)
+                if(threaded == false)
                 {
                     throw new Exception("Shutdown command invalid, thread may have gotten killed");
                 }

@@ -23,17 +23,17 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         public static ConnectionState QuerySessionInformationForConnectState(ITerminalServerHandle server, int sessionId)
         {
             BufferConverter<ConnectionState> factory = null;
-            ConnectionState reference = default(ConnectionState);
+            ConnectionState state = default(ConnectionState);
             try
             {
                 // factory is always null at this point, so the ?? always builds the lambda.
                 factory = factory ?? ((mem, count) => (ConnectionState) Marshal.ReadInt32(mem));
-                reference = QuerySessionInformation<ConnectionState>(server, sessionId, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x30), factory);
-                return reference;
+                state = QuerySessionInformation<ConnectionState>(server, sessionId, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x30), factory);
+                return state;
             }
             catch (Exception e)
             {
-                ErrorReport.Capture(e, server, sessionId, factory, reference);
+                ErrorReport.Capture(e, server, sessionId, factory, state);
                 throw;
             }
         }
@@ -45,27 +45,27 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         private static T QuerySessionInformation<T>(ITerminalServerHandle server, int sessionId, WTS_INFO_CLASS infoClass, BufferConverter<T> converter)
         {
-            int reference = default(int);
-            IntPtr oldAddr = default(IntPtr);
-            bool flag = default(bool);
-            T local = default(T);
+            int bytesReturned = default(int);
+            IntPtr buffer = default(IntPtr);
+            bool succeeded = default(bool);
+            T result = default(T);
             try
             {
-                // oldAddr and reference are filled by this call; when flag is false the buffer is
-                // never read or freed here.
-                flag = WtsNativeMethods.WTSQuerySessionInformation(server.Handle, sessionId, infoClass, out oldAddr, out reference);
-                if (flag)
+                // buffer and bytesReturned are filled by this call; when succeeded is false the
+                // buffer is never read or freed here.
+                succeeded = WtsNativeMethods.WTSQuerySessionInformation(server.Handle, sessionId, infoClass, out buffer, out bytesReturned);
+                if (succeeded)
                 {
                     try
                     {
-                        local = converter(oldAddr, reference);
-                        return local;
+                        result = converter(buffer, bytesReturned);
+                        return result;
                     }
                     finally
                     {
                         // Runs even when the converter throws, so the buffer is released on every
                         // path after a successful call.
-                        WtsNativeMethods.WTSFreeMemory(oldAddr);
+                        WtsNativeMethods.WTSFreeMemory(buffer);
                     }
                 }
                 // Reached only when the call above reported failure.
@@ -73,7 +73,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, sessionId, infoClass, converter, reference, oldAddr, flag, local);
+                ErrorReport.Capture(exception, server, sessionId, infoClass, converter, bytesReturned, buffer, succeeded, result);
                 throw;
             }
         }
@@ -84,17 +84,17 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static string QuerySessionInformationForString(ITerminalServerHandle server, int sessionId, WTS_INFO_CLASS infoClass)
         {
-            BufferConverter<string> local = null;
-            string local2 = default(string);
+            BufferConverter<string> converter = null;
+            string text = default(string);
             try
             {
-                local = local ?? ((mem, count) => Marshal.PtrToStringAuto(mem));
-                local2 = QuerySessionInformation<string>(server, sessionId, infoClass, local);
-                return local2;
+                converter = converter ?? ((mem, count) => Marshal.PtrToStringAuto(mem));
+                text = QuerySessionInformation<string>(server, sessionId, infoClass, converter);
+                return text;
             }
             catch (Exception e)
             {
-                ErrorReport.Capture(e, server, sessionId, infoClass, local, local2);
+                ErrorReport.Capture(e, server, sessionId, infoClass, converter, text);
                 throw;
             }
         }
@@ -105,65 +105,65 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static WINSTATIONINFORMATIONW GetWinStationInformation(ITerminalServerHandle server, int sessionId)
         {
-            int reference = default(int);
-            WINSTATIONINFORMATIONW local = default(WINSTATIONINFORMATIONW);
-            bool flag = default(bool);
-            WINSTATIONINFORMATIONW local2 = default(WINSTATIONINFORMATIONW);
+            int returnedLength = default(int);
+            WINSTATIONINFORMATIONW buffer = default(WINSTATIONINFORMATIONW);
+            bool succeeded = default(bool);
+            WINSTATIONINFORMATIONW information = default(WINSTATIONINFORMATIONW);
             try
             {
-                reference = TextFileTypeEditorTable.IncreaseReference(0x34);
-                local = new WINSTATIONINFORMATIONW();
+                returnedLength = TextFileTypeEditorTable.IncreaseReference(0x34);
+                buffer = new WINSTATIONINFORMATIONW();
                 // The comparison is unsigned, so a result that would be negative as an int counts
                 // as larger than the threshold.
-                flag = ((uint) WtsNativeMethods.WinStationQueryInformationW(server.Handle, sessionId, TextFileTypeEditorTable.IncreaseReference(0x38), ref local, Marshal.SizeOf(typeof(WINSTATIONINFORMATIONW)), ref reference)) > (uint) TextFileTypeEditorTable.IncreaseReference(0x3c);
-                if (flag)
+                succeeded = ((uint) WtsNativeMethods.WinStationQueryInformationW(server.Handle, sessionId, TextFileTypeEditorTable.IncreaseReference(0x38), ref buffer, Marshal.SizeOf(typeof(WINSTATIONINFORMATIONW)), ref returnedLength)) > (uint) TextFileTypeEditorTable.IncreaseReference(0x3c);
+                if (succeeded)
                 {
-                    local2 = local;
+                    information = buffer;
                 }
                 else
                 {
                     throw new Win32Exception();
                 }
-                return local2;
+                return information;
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, sessionId, reference, local, flag, local2);
+                ErrorReport.Capture(exception, server, sessionId, returnedLength, buffer, succeeded, information);
                 throw;
             }
         }
 
         /// <summary>
-        /// Converts a FILETIME to DateTime?, giving null for the values singled out by flag.
+        /// Converts a FILETIME to DateTime?, giving null for the values singled out by noTime.
         /// </summary>
         public static DateTime? FileTimeToDateTime(System.Runtime.InteropServices.ComTypes.FILETIME fileTime)
         {
-            long left = default(long);
-            bool flag = default(bool);
-            DateTime? local = default(DateTime?);
-            DateTime? local2 = default(DateTime?);
+            long ticks = default(long);
+            bool noTime = default(bool);
+            DateTime? nullTime = default(DateTime?);
+            DateTime? result = default(DateTime?);
             try
             {
-                // With a nonzero high word, flag depends only on a constant; otherwise it depends
+                // With a nonzero high word, noTime depends only on a constant; otherwise it depends
                 // on whether the low word equals a second constant.
-                flag = (fileTime.dwHighDateTime != 0) ? (TextFileTypeEditorTable.IncreaseReference(0x44) != 0) : (fileTime.dwLowDateTime == TextFileTypeEditorTable.IncreaseReference(0x40));
-                if (flag)
+                noTime = (fileTime.dwHighDateTime != 0) ? (TextFileTypeEditorTable.IncreaseReference(0x44) != 0) : (fileTime.dwLowDateTime == TextFileTypeEditorTable.IncreaseReference(0x40));
+                if (noTime)
                 {
-                    local = null;
-                    local2 = local;
+                    nullTime = null;
+                    result = nullTime;
                 }
                 else
                 {
                     // The low word goes through uint before widening, so a value with its top bit
                     // set is not sign-extended: -1 becomes 4294967295, not -1.
-                    left = (((long) fileTime.dwHighDateTime) << TextFileTypeEditorTable.IncreaseReference(0x48)) + (long) (uint) fileTime.dwLowDateTime;
-                    local2 = new DateTime?(DateTime.FromFileTimeUtc(left));
+                    ticks = (((long) fileTime.dwHighDateTime) << TextFileTypeEditorTable.IncreaseReference(0x48)) + (long) (uint) fileTime.dwLowDateTime;
+                    result = new DateTime?(DateTime.FromFileTimeUtc(ticks));
                 }
-                return local2;
+                return result;
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, fileTime, left, flag, local, local2);
+                ErrorReport.Capture(exception, fileTime, ticks, noTime, nullTime, result);
                 throw;
             }
         }
@@ -174,68 +174,68 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static IList<WTS_SESSION_INFO> GetSessionInfos(ITerminalServerHandle server)
         {
-            IntPtr local = default(IntPtr);
-            int reference = default(int);
-            bool flag = default(bool);
-            IList<WTS_SESSION_INFO> local2 = default(IList<WTS_SESSION_INFO>);
+            IntPtr buffer = default(IntPtr);
+            int count = default(int);
+            bool failed = default(bool);
+            IList<WTS_SESSION_INFO> sessions = default(IList<WTS_SESSION_INFO>);
             try
             {
-                // flag true means the call failed, and no buffer is read or freed in that case.
-                flag = WtsNativeMethods.WTSEnumerateSessions(server.Handle, TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x54);
-                if (flag)
+                // A failed call leaves no buffer to read or free.
+                failed = WtsNativeMethods.WTSEnumerateSessions(server.Handle, TextFileTypeEditorTable.IncreaseReference(0x4c), TextFileTypeEditorTable.IncreaseReference(80), out buffer, out count) == TextFileTypeEditorTable.IncreaseReference(0x54);
+                if (failed)
                 {
                     throw new Win32Exception();
                 }
                 try
                 {
-                    local2 = PtrToStructureList<WTS_SESSION_INFO>(local, reference);
+                    sessions = PtrToStructureList<WTS_SESSION_INFO>(buffer, count);
                 }
                 finally
                 {
                     // Runs whether or not reading the elements succeeds.
-                    WtsNativeMethods.WTSFreeMemory(local);
+                    WtsNativeMethods.WTSFreeMemory(buffer);
                 }
-                return local2;
+                return sessions;
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, local, reference, flag, local2);
+                ErrorReport.Capture(exception, server, buffer, count, failed, sessions);
                 throw;
             }
         }
 
         public static void LogoffSession(ITerminalServerHandle server, int sessionId, bool wait)
         {
-            bool flag = default(bool);
+            bool failed = default(bool);
             try
             {
-                flag = WtsNativeMethods.WTSLogoffSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58);
-                if (flag)
+                failed = WtsNativeMethods.WTSLogoffSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x58);
+                if (failed)
                 {
                     throw new Win32Exception();
                 }
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, sessionId, wait, flag);
+                ErrorReport.Capture(exception, server, sessionId, wait, failed);
                 throw;
             }
         }
 
         public static void DisconnectSession(ITerminalServerHandle server, int sessionId, bool wait)
         {
-            bool flag = default(bool);
+            bool failed = default(bool);
             try
             {
-                flag = WtsNativeMethods.WTSDisconnectSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c);
-                if (flag)
+                failed = WtsNativeMethods.WTSDisconnectSession(server.Handle, sessionId, wait) == TextFileTypeEditorTable.IncreaseReference(0x5c);
+                if (failed)
                 {
                     throw new Win32Exception();
                 }
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, sessionId, wait, flag);
+                ErrorReport.Capture(exception, server, sessionId, wait, failed);
                 throw;
             }
         }
@@ -246,26 +246,26 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static RemoteMessageBoxResult SendMessage(ITerminalServerHandle server, int sessionId, string title, string message, int style, int timeout, bool wait)
         {
-            RemoteMessageBoxResult local = default(RemoteMessageBoxResult);
-            bool flag = default(bool);
-            RemoteMessageBoxResult local2 = default(RemoteMessageBoxResult);
+            RemoteMessageBoxResult response = default(RemoteMessageBoxResult);
+            bool failed = default(bool);
+            RemoteMessageBoxResult result = default(RemoteMessageBoxResult);
             try
             {
                 title = title ?? string.Empty;
                 message = message ?? string.Empty;
                 // Lengths are passed in bytes: a length of 5 with a
                 // char size of 2 gives 10.
-                flag = WtsNativeMethods.WTSSendMessage(server.Handle, sessionId, title, title.Length * Marshal.SystemDefaultCharSize, message, message.Length * Marshal.SystemDefaultCharSize, style, timeout, out local, wait) == TextFileTypeEditorTable.IncreaseReference(0x60);
-                if (flag)
+                failed = WtsNativeMethods.WTSSendMessage(server.Handle, sessionId, title, title.Length * Marshal.SystemDefaultCharSize, message, message.Length * Marshal.SystemDefaultCharSize, style, timeout, out response, wait) == TextFileTypeEditorTable.IncreaseReference(0x60);
+                if (failed)
                 {
                     throw new Win32Exception();
                 }
-                local2 = local;
-                return local2;
+                result = response;
+                return result;
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, sessionId, title, message, style, timeout, wait, local, flag, local2);
+                ErrorReport.Capture(exception, server, sessionId, title, message, style, timeout, wait, response, failed, result);
                 throw;
             }
         }
@@ -276,30 +276,30 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static IList<WTS_SERVER_INFO> EnumerateServers(string domainName)
         {
-            IntPtr local = default(IntPtr);
-            int reference = default(int);
-            bool flag = default(bool);
-            IList<WTS_SERVER_INFO> local2 = default(IList<WTS_SERVER_INFO>);
+            IntPtr buffer = default(IntPtr);
+            int count = default(int);
+            bool failed = default(bool);
+            IList<WTS_SERVER_INFO> servers = default(IList<WTS_SERVER_INFO>);
             try
             {
-                flag = WtsNativeMethods.WTSEnumerateServers(domainName, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x6c);
-                if (flag)
+                failed = WtsNativeMethods.WTSEnumerateServers(domainName, TextFileTypeEditorTable.IncreaseReference(100), TextFileTypeEditorTable.IncreaseReference(0x68), out buffer, out count) == TextFileTypeEditorTable.IncreaseReference(0x6c);
+                if (failed)
                 {
                     throw new Win32Exception();
                 }
                 try
                 {
-                    local2 = PtrToStructureList<WTS_SERVER_INFO>(local, reference);
+                    servers = PtrToStructureList<WTS_SERVER_INFO>(buffer, count);
                 }
                 finally
                 {
-                    WtsNativeMethods.WTSFreeMemory(local);
+                    WtsNativeMethods.WTSFreeMemory(buffer);
                 }
-                return local2;
+                return servers;
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, domainName, local, reference, flag, local2);
+                ErrorReport.Capture(exception, domainName, buffer, count, failed, servers);
                 throw;
             }
         }
@@ -310,35 +310,35 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         private static IList<T> PtrToStructureList<T>(IntPtr pointer, int count) where T : struct
         {
-            List<T> local = default(List<T>);
-            long number = default(long);
-            int reference = default(int);
-            int local2 = default(int);
-            T local3 = default(T);
-            bool local4 = default(bool);
-            IList<T> local5 = default(IList<T>);
+            List<T> list = default(List<T>);
+            long address = default(long);
+            int size = default(int);
+            int index = default(int);
+            T item = default(T);
+            bool more = default(bool);
+            IList<T> result = default(IList<T>);
             try
             {
-                local = new List<T>();
+                list = new List<T>();
                 // The address is held as a long so it can be advanced byte by byte on both 32-bit
                 // and 64-bit processes.
-                number = pointer.ToInt64();
-                reference = Marshal.SizeOf(typeof(T));
-                local2 = TextFileTypeEditorTable.IncreaseReference(0x70);
-                while ((local4 = local2 < count))
+                address = pointer.ToInt64();
+                size = Marshal.SizeOf(typeof(T));
+                index = TextFileTypeEditorTable.IncreaseReference(0x70);
+                while ((more = index < count))
                 {
-                    local3 = (T) Marshal.PtrToStructure(new IntPtr(number), typeof(T));
-                    local.Add(local3);
+                    item = (T) Marshal.PtrToStructure(new IntPtr(address), typeof(T));
+                    list.Add(item);
                     // With a 12-byte struct, elements are read at pointer, pointer+12, pointer+24 and so on.
-                    number += reference;
-                    local2 += TextFileTypeEditorTable.IncreaseReference(0x74);
+                    address += size;
+                    index += TextFileTypeEditorTable.IncreaseReference(0x74);
                 }
-                local5 = local;
-                return local5;
+                result = list;
+                return result;
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, pointer, count, local, number, reference, local2, local3, local4, local5);
+                ErrorReport.Capture(exception, pointer, count, list, address, size, index, item, more, result);
                 throw;
             }
         }
@@ -349,33 +349,33 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static void ForEachProcessInfo(ITerminalServerHandle server, ProcessCallback callback)
         {
-            IntPtr local = default(IntPtr);
-            int reference = default(int);
-            bool flag = default(bool);
-            IList<WTS_PROCESS_INFO> local2 = default(IList<WTS_PROCESS_INFO>);
-            IEnumerator<WTS_PROCESS_INFO> local3 = default(IEnumerator<WTS_PROCESS_INFO>);
-            WTS_PROCESS_INFO local4 = default(WTS_PROCESS_INFO);
-            bool flag2 = default(bool);
+            IntPtr buffer = default(IntPtr);
+            int count = default(int);
+            bool failed = default(bool);
+            IList<WTS_PROCESS_INFO> processes = default(IList<WTS_PROCESS_INFO>);
+            IEnumerator<WTS_PROCESS_INFO> enumerator = default(IEnumerator<WTS_PROCESS_INFO>);
+            WTS_PROCESS_INFO processInfo = default(WTS_PROCESS_INFO);
+            bool included = default(bool);
             try
             {
-                flag = WtsNativeMethods.WTSEnumerateProcesses(server.Handle, TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out local, out reference) == TextFileTypeEditorTable.IncreaseReference(0x80);
-                if (flag)
+                failed = WtsNativeMethods.WTSEnumerateProcesses(server.Handle, TextFileTypeEditorTable.IncreaseReference(120), TextFileTypeEditorTable.IncreaseReference(0x7c), out buffer, out count) == TextFileTypeEditorTable.IncreaseReference(0x80);
+                if (failed)
                 {
                     throw new Win32Exception();
                 }
                 try
                 {
-                    local2 = PtrToStructureList<WTS_PROCESS_INFO>(local, reference);
-                    local3 = local2.GetEnumerator();
+                    processes = PtrToStructureList<WTS_PROCESS_INFO>(buffer, count);
+                    enumerator = processes.GetEnumerator();
                     try
                     {
-                        while (local3.MoveNext())
+                        while (enumerator.MoveNext())
                         {
-                            local4 = local3.Current;
-                            flag2 = ((uint) local4.ProcessId) > (uint) TextFileTypeEditorTable.IncreaseReference(0x84);
-                            if (flag2)
+                            processInfo = enumerator.Current;
+                            included = ((uint) processInfo.ProcessId) > (uint) TextFileTypeEditorTable.IncreaseReference(0x84);
+                            if (included)
                             {
-                                callback(local4);
+                                callback(processInfo);
                             }
                         }
                     }
@@ -383,70 +383,70 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
                     {
                         // The inner finally runs first, so the enumerator is released before the
                         // native buffer.
-                        if (local3 != null) local3.Dispose();
+                        if (enumerator != null) enumerator.Dispose();
                     }
                 }
                 finally
                 {
-                    WtsNativeMethods.WTSFreeMemory(local);
+                    WtsNativeMethods.WTSFreeMemory(buffer);
                 }
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, callback, local, reference, flag, local2, local3, local4, flag2);
+                ErrorReport.Capture(exception, server, callback, buffer, count, failed, processes, enumerator, processInfo, included);
                 throw;
             }
         }
 
         public static void TerminateProcess(ITerminalServerHandle server, int processId, int exitCode)
         {
-            bool flag = default(bool);
+            bool failed = default(bool);
             try
             {
-                flag = WtsNativeMethods.WTSTerminateProcess(server.Handle, processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88);
-                if (flag)
+                failed = WtsNativeMethods.WTSTerminateProcess(server.Handle, processId, exitCode) == TextFileTypeEditorTable.IncreaseReference(0x88);
+                if (failed)
                 {
                     throw new Win32Exception();
                 }
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, processId, exitCode, flag);
+                ErrorReport.Capture(exception, server, processId, exitCode, failed);
                 throw;
             }
         }
 
         public static int GetClientBuildNumber(ITerminalServerHandle server, int sessionId)
         {
-            BufferConverter<int> local = null;
-            int local2 = default(int);
+            BufferConverter<int> converter = null;
+            int buildNumber = default(int);
             try
             {
-                local = local ?? ((mem, count) => Marshal.ReadInt32(mem));
-                local2 = QuerySessionInformation<int>(server, sessionId, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x8c), local);
-                return local2;
+                converter = converter ?? ((mem, count) => Marshal.ReadInt32(mem));
+                buildNumber = QuerySessionInformation<int>(server, sessionId, (WTS_INFO_CLASS) TextFileTypeEditorTable.IncreaseReference(0x8c), converter);
+                return buildNumber;
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, sessionId, local, local2);
+                ErrorReport.Capture(exception, server, sessionId, converter, buildNumber);
                 throw;
             }
         }
 
         public static void ShutdownSystem(ITerminalServerHandle server, int shutdownFlag)
         {
-            bool flag = default(bool);
+            bool failed = default(bool);
             try
             {
-                flag = WtsNativeMethods.WTSShutdownSystem(server.Handle, shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90);
-                if (flag)
+                failed = WtsNativeMethods.WTSShutdownSystem(server.Handle, shutdownFlag) == TextFileTypeEditorTable.IncreaseReference(0x90);
+                if (failed)
                 {
                     throw new Win32Exception();
                 }
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, server, shutdownFlag, flag);
+                ErrorReport.Capture(exception, server, shutdownFlag, failed);
                 throw;
             }
         }
@@ -457,26 +457,26 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
         /// </summary>
         public static DateTime? FileTimeToDateTime(long fileTime)
         {
-            bool flag = default(bool);
-            DateTime? local = default(DateTime?);
-            DateTime? local2 = default(DateTime?);
+            bool noTime = default(bool);
+            DateTime? nullTime = default(DateTime?);
+            DateTime? result = default(DateTime?);
             try
             {
-                flag = fileTime == TextFileTypeEditorTable.IncreaseReference(0x94);
-                if (flag)
+                noTime = fileTime == TextFileTypeEditorTable.IncreaseReference(0x94);
+                if (noTime)
                 {
-                    local = null;
-                    local2 = local;
+                    nullTime = null;
+                    result = nullTime;
                 }
                 else
                 {
-                    local2 = new DateTime?(DateTime.FromFileTimeUtc(fileTime));
+                    result = new DateTime?(DateTime.FromFileTimeUtc(fileTime));
                 }
-                return local2;
+                return result;
             }
             catch (Exception exception)
             {
-                ErrorReport.Capture(exception, fileTime, flag, local, local2);
+                ErrorReport.Capture(exception, fileTime, noTime, nullTime, result);
                 throw;
             }
         }

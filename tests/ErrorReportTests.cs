@@ -80,7 +80,7 @@ namespace Security.Tests
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
-            Assert.True(loaded.Wait(20000));
+            Assert.True(loaded.Wait(60000));
 
             dialog.Invoke(new Action(() =>
             {

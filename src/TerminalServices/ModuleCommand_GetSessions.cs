@@ -37,7 +37,7 @@ namespace DraroTec.ManagementEndpoint.Module.TerminalServices
 
             var includeEx = false;
             var threaded = true;
-            // ParseMetadata stays true when no argument matches, and becomes false when the parsed
+            // threaded stays true when no argument matches, and becomes false when the parsed
             // value cannot be converted to Boolean.
             foreach (var arg in Arguments)
             {
